@@ -29,7 +29,7 @@ namespace SimpleBackupWPF.Core.Models
         /// </summary>
         [JsonInclude] public int Limit { get; private set; } = 1;
 
-        public BackupPlanOptions Options = new BackupPlanOptions();
+        [JsonInclude] public BackupPlanOptions Options = new BackupPlanOptions();
 
         public string EncryptedPassword { get; set; } = string.Empty;
 

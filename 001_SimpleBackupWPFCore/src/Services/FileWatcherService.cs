@@ -66,7 +66,7 @@ public class FileWatcherService
             _messageHub.CreateMessage(_localizer["Backup {backup.Name} is starting..."].ToString().Replace("{backup.Name}", backupPlan.Name),"DorviTro", Severity.Info, new Dictionary<string, object>
             {
                 {"progress", null},
-                {"execute-deep-link", "com.pelmerel.simplebackup://show" }
+                {"execute-deep-link", "com.pelmerel.backuplite://show" }
             });
 
             backupPlan.IsActivated = true;

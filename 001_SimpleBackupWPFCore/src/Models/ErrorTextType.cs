@@ -1,0 +1,8 @@
+namespace SimpleBackupWPF.Core.Models;
+
+public enum ErrorTextType
+{
+    Error,
+    Warning,
+    Info
+}

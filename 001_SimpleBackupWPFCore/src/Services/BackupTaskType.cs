@@ -1,0 +1,9 @@
+namespace SimpleBackupWPF.Core.Services;
+
+public enum BackupTaskType
+{
+    Sync,
+    Add,
+    Change,
+    Delete
+}

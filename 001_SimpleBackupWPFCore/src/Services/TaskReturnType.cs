@@ -1,0 +1,9 @@
+namespace SimpleBackupWPF.Core.Services;
+
+public enum TaskReturnType
+{
+    Success,
+    Error,
+    Retry,
+    Cancelled
+}

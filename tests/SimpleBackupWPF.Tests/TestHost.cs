@@ -1,0 +1,108 @@
+using Bunit;
+using ICSharpCode.SharpZipLib.Zip;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
+using MudBlazor;
+using MudBlazor.Services;
+using SimpleBackupWPF.Core;
+using SimpleBackupWPF.Core.Models;
+using SimpleBackupWPF.Core.Services;
+using SimpleBackupWPF.Core.Tasks;
+using Xunit;
+
+namespace SimpleBackupWPF.Tests;
+
+[CollectionDefinition(nameof(DataFolderCollection), DisableParallelization = true)]
+public class DataFolderCollection;
+
+/// <summary>
+/// Composes the core the way the program's start does, in a BunitContext, over a fresh data folder
+/// (XDG_DATA_HOME is LocalApplicationData on Linux) holding the given backup.json.
+/// </summary>
+public sealed class TestHost : IAsyncDisposable
+{
+    public BunitContext Context { get; } = new();
+
+    public string Root { get; } = Directory.CreateTempSubdirectory("simplebackup-").FullName;
+
+    public string DataFolder => Path.Combine(Root, "DorviTro", "Data");
+
+    public TestHost(string backupJson = "")
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Root);
+        Directory.CreateDirectory(DataFolder);
+        File.WriteAllText(Path.Combine(DataFolder, "backup.json"), backupJson);
+
+        Context.JSInterop.Mode = JSRuntimeMode.Loose;
+        Context.Services.AddValidators().AddBackupServices().AddTasks();
+        Context.Services.AddLocalization().AddLogging().AddMudServices();
+        Context.Services.AddSingleton<MessageHub>().AddSingleton<SettingsProvider>();
+        Context.Services.AddSingleton(Options.Create(new BackupLiteSettings { CurrentCultureString = "en" }));
+        Get<MessageHub>().Init(Get<ISnackbar>());
+    }
+
+    public T Get<T>() where T : notnull => Context.Services.GetRequiredService<T>();
+
+    /// <summary>
+    /// Starts the startup check and the background loop as App does, and waits for the plans.
+    /// </summary>
+    public async Task<BackupPlanManager> Start()
+    {
+        Get<BackupPlanActivatorService>();
+        Get<BackupBackgroundService>();
+        var manager = Get<BackupPlanManager>();
+        await WaitFor(() => manager.InitFinished);
+        return manager;
+    }
+
+    public string NewFolder(string name) => Directory.CreateDirectory(Path.Combine(Root, name)).FullName;
+
+    public BackupPlan NewPlan(string name = "Plan", BackupPlanOptions? options = null) => new()
+    {
+        Id = Guid.NewGuid(),
+        Name = name,
+        PathToBackup = NewFolder(name + "-watched"),
+        PathToSave = NewFolder(name + "-save"),
+        Options = options ?? new BackupPlanOptions()
+    };
+
+    public static string ArchivePath(BackupPlan plan) => Path.Combine(plan.PathToSave, $"{plan.Id}-Backup.zip");
+
+    /// <summary>
+    /// The file names held by the plan's archive, or none while it is missing or being written.
+    /// </summary>
+    public static List<string> EntryNames(string archive, string? password = null)
+    {
+        try
+        {
+            using var zip = new ZipFile(File.OpenRead(archive)) { Password = password };
+            return zip.Cast<ZipEntry>().Where(x => x.IsFile).Select(x => Path.GetFileName(x.Name)).ToList();
+        }
+        catch (Exception)
+        {
+            return [];
+        }
+    }
+
+    public static async Task WaitFor(Func<bool> condition, int seconds = 30)
+    {
+        var deadline = DateTime.Now.AddSeconds(seconds);
+        while (!condition())
+        {
+            Assert.True(DateTime.Now < deadline, "Timed out waiting for the condition.");
+            await Task.Delay(100);
+        }
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        var activator = Get<BackupPlanActivatorService>();
+        foreach (var plan in Get<BackupPlanManager>().GetBackupPlans().Where(x => x.IsActivated).ToList())
+        {
+            await activator.StopBackupPlan(plan);
+        }
+
+        await Context.DisposeAsync();
+        Directory.Delete(Root, true);
+    }
+}

@@ -1,5 +1,6 @@
 using Bunit;
 using ICSharpCode.SharpZipLib.Zip;
+using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
 using MudBlazor;
@@ -8,6 +9,7 @@ using SimpleBackupWPF.Core;
 using SimpleBackupWPF.Core.Models;
 using SimpleBackupWPF.Core.Services;
 using SimpleBackupWPF.Core.Tasks;
+using System.Text.Json;
 using Xunit;
 
 namespace SimpleBackupWPF.Tests;
@@ -17,7 +19,8 @@ public class DataFolderCollection;
 
 /// <summary>
 /// Composes the core the way the program's start does, in a BunitContext, over a fresh data folder
-/// (XDG_DATA_HOME is LocalApplicationData on Linux) holding the given backup.json.
+/// (XDG_DATA_HOME is LocalApplicationData on Linux) with an empty backup.json, as the program's
+/// start does.
 /// </summary>
 public sealed class TestHost : IAsyncDisposable
 {
@@ -27,11 +30,13 @@ public sealed class TestHost : IAsyncDisposable
 
     public string DataFolder => Path.Combine(Root, "DorviTro", "Data");
 
-    public TestHost(string backupJson = "")
+    public string BackupFile => Path.Combine(DataFolder, "backup.json");
+
+    public TestHost()
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Root);
         Directory.CreateDirectory(DataFolder);
-        File.WriteAllText(Path.Combine(DataFolder, "backup.json"), backupJson);
+        File.WriteAllText(BackupFile, string.Empty);
 
         Context.JSInterop.Mode = JSRuntimeMode.Loose;
         Context.Services.AddValidators().AddBackupServices().AddTasks();
@@ -40,6 +45,24 @@ public sealed class TestHost : IAsyncDisposable
         Context.Services.AddSingleton(Options.Create(new BackupLiteSettings { CurrentCultureString = "en" }));
         Get<MessageHub>().Init(Get<ISnackbar>());
     }
+
+    /// <summary>
+    /// Stores plans as a previous run left them; call before <see cref="Start"/>.
+    /// </summary>
+    public void WritePlans(params BackupPlan[] plans) => File.WriteAllText(BackupFile, JsonSerializer.Serialize(plans));
+
+    /// <summary>
+    /// Renders MudBlazor's providers, as the layout does, then the component.
+    /// </summary>
+    public IRenderedComponent<T> Render<T>(Action<ComponentParameterCollectionBuilder<T>>? parameters = null) where T : IComponent
+    {
+        Context.Render<MudPopoverProvider>();
+        Dialogs = Context.Render<MudDialogProvider>();
+        Context.Render<MudSnackbarProvider>();
+        return Context.Render(parameters);
+    }
+
+    public IRenderedComponent<MudDialogProvider> Dialogs { get; private set; } = null!;
 
     public T Get<T>() where T : notnull => Context.Services.GetRequiredService<T>();
 
@@ -103,6 +126,13 @@ public sealed class TestHost : IAsyncDisposable
         }
 
         await Context.DisposeAsync();
-        Directory.Delete(Root, true);
+        try
+        {
+            Directory.Delete(Root, true);
+        }
+        catch (IOException)
+        {
+            // A last save of the plan list may still be writing.
+        }
     }
 }

@@ -48,7 +48,7 @@ public class BackupLogDialog : ComponentBase
 				return Color.Error;
 			case ErrorTextType.Warning:
 				return Color.Warning;
-			case ErrorTextType.Information:
+			case ErrorTextType.Info:
 				return Color.Info;
 			default:
 				return Color.Default;		

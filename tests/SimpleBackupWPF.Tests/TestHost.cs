@@ -1,3 +1,4 @@
+using Bromix.Blazor.BrowserAPI;
 using Bunit;
 using ICSharpCode.SharpZipLib.Zip;
 using Microsoft.AspNetCore.Components;
@@ -5,6 +6,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
 using MudBlazor;
 using MudBlazor.Services;
+using SimpleBackupWPF.Components.FilterEditor;
 using SimpleBackupWPF.Core;
 using SimpleBackupWPF.Core.Models;
 using SimpleBackupWPF.Core.Services;
@@ -20,7 +22,7 @@ public class DataFolderCollection;
 /// <summary>
 /// Composes the core the way the program's start does, in a BunitContext, over a fresh data folder
 /// (XDG_DATA_HOME is LocalApplicationData on Linux) with an empty backup.json, as the program's
-/// start does.
+/// start does; the configuration class needs Task Scheduler, so the settings are a plain value.
 /// </summary>
 public sealed class TestHost : IAsyncDisposable
 {
@@ -43,6 +45,7 @@ public sealed class TestHost : IAsyncDisposable
         Context.Services.AddLocalization().AddLogging().AddMudServices();
         Context.Services.AddSingleton<MessageHub>().AddSingleton<SettingsProvider>();
         Context.Services.AddSingleton(Options.Create(new BackupLiteSettings { CurrentCultureString = "en" }));
+        Context.Services.AddTransient<CustomFilterValidator>().AddScoped<IClipboardService, ClipboardService>();
         Get<MessageHub>().Init(Get<ISnackbar>());
     }
 
@@ -56,11 +59,13 @@ public sealed class TestHost : IAsyncDisposable
     /// </summary>
     public IRenderedComponent<T> Render<T>(Action<ComponentParameterCollectionBuilder<T>>? parameters = null) where T : IComponent
     {
-        Context.Render<MudPopoverProvider>();
+        Popovers = Context.Render<MudPopoverProvider>();
         Dialogs = Context.Render<MudDialogProvider>();
         Context.Render<MudSnackbarProvider>();
         return Context.Render(parameters);
     }
+
+    public IRenderedComponent<MudPopoverProvider> Popovers { get; private set; } = null!;
 
     public IRenderedComponent<MudDialogProvider> Dialogs { get; private set; } = null!;
 
@@ -134,5 +139,17 @@ public sealed class TestHost : IAsyncDisposable
         {
             // A last save of the plan list may still be writing.
         }
+    }
+}
+
+public static class RenderedExtensions
+{
+    /// <summary>
+    /// Clicks the element matching the selector whose text is the given text.
+    /// </summary>
+    public static void ClickText<T>(this IRenderedComponent<T> rendered, string selector, string text) where T : IComponent
+    {
+        rendered.WaitForAssertion(() => Assert.Contains(rendered.FindAll(selector), x => x.TextContent.Trim() == text));
+        rendered.FindAll(selector).First(x => x.TextContent.Trim() == text).Click();
     }
 }

@@ -3,10 +3,12 @@ using Bunit;
 using ICSharpCode.SharpZipLib.Zip;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Localization;
 using Microsoft.Extensions.Options;
 using MudBlazor;
 using MudBlazor.Services;
 using SimpleBackupWPF.Components.FilterEditor;
+using SimpleBackupWPF.Components.SettingsTable;
 using SimpleBackupWPF.Core;
 using SimpleBackupWPF.Core.Models;
 using SimpleBackupWPF.Core.Services;
@@ -46,6 +48,7 @@ public sealed class TestHost : IAsyncDisposable
         Context.Services.AddSingleton<MessageHub>().AddSingleton<SettingsProvider>();
         Context.Services.AddSingleton(Options.Create(new BackupLiteSettings { CurrentCultureString = "en" }));
         Context.Services.AddTransient<CustomFilterValidator>().AddScoped<IClipboardService, ClipboardService>();
+        Context.Services.AddSingleton<IStringLocalizer<SettingsTable>, KeyLocalizer>();
         Get<MessageHub>().Init(Get<ISnackbar>());
     }
 
@@ -120,6 +123,20 @@ public sealed class TestHost : IAsyncDisposable
             Assert.True(DateTime.Now < deadline, "Timed out waiting for the condition.");
             await Task.Delay(100);
         }
+    }
+
+    /// <summary>
+    /// The resource localizer of a program type reads the program assembly's attributes, and the
+    /// WPF build stamps WPF attribute types there that cannot load on Linux. The settings table
+    /// looks up no text with its localizer.
+    /// </summary>
+    private sealed class KeyLocalizer : IStringLocalizer<SettingsTable>
+    {
+        public LocalizedString this[string name] => new(name, name);
+
+        public LocalizedString this[string name, params object[] arguments] => new(name, name);
+
+        public IEnumerable<LocalizedString> GetAllStrings(bool includeParentCultures) => [];
     }
 
     public async ValueTask DisposeAsync()

@@ -1,27 +1,179 @@
+using ICSharpCode.SharpZipLib.Zip;
+using MudBlazor;
 using SimpleBackupWPF.Core.Models;
 using SimpleBackupWPF.Core.Services;
 using Xunit;
 
 namespace SimpleBackupWPF.Tests;
 
+/// <summary>
+/// The core's jobs driven through its services: live changes, daily rollover, the startup check,
+/// password plans and what is saved.
+/// </summary>
 [Collection(nameof(DataFolderCollection))]
 public class BackupEngineTests
 {
+    private static async Task<BackupPlan> StartAndSync(TestHost host, BackupPlan plan)
+    {
+        var manager = await host.Start();
+        manager.AddBackupPlan(plan);
+        await host.Get<BackupPlanActivatorService>().StartBackupPlan(plan);
+        await TestHost.WaitFor(() => plan.Status == BackupStatus.Working);
+        return plan;
+    }
+
     [Fact]
-    public async Task StartedPlan_WritesFullArchiveOfWatchedFolder()
+    public async Task LiveChanges_AreAppliedToArchiveByBackgroundLoop()
     {
         await using var host = new TestHost();
-        var manager = await host.Start();
+        var plan = host.NewPlan(options: new BackupPlanOptions { Overwrite = true, DeleteFiles = true });
+        File.WriteAllText(Path.Combine(plan.PathToBackup, "old.txt"), "a");
+        File.WriteAllText(Path.Combine(plan.PathToBackup, "gone.txt"), "b");
+        await StartAndSync(host, plan);
+        var archive = TestHost.ArchivePath(plan);
+
+        File.WriteAllText(Path.Combine(plan.PathToBackup, "new.txt"), "c");
+        await TestHost.WaitFor(() => TestHost.EntryNames(archive).Contains("new.txt"));
+
+        File.Move(Path.Combine(plan.PathToBackup, "old.txt"), Path.Combine(plan.PathToBackup, "renamed.txt"));
+        await TestHost.WaitFor(() => TestHost.EntryNames(archive).Contains("renamed.txt"));
+        Assert.DoesNotContain("old.txt", TestHost.EntryNames(archive));
+
+        File.Delete(Path.Combine(plan.PathToBackup, "gone.txt"));
+        await TestHost.WaitFor(() => !TestHost.EntryNames(archive).Contains("gone.txt"));
+        Assert.Equal(["new.txt", "renamed.txt"], TestHost.EntryNames(archive).Order());
+    }
+
+    [Fact]
+    public async Task Sync_ArchiveFromEarlierDay_MovesToDatedNameAndDropsOldestPastLimit()
+    {
+        await using var host = new TestHost();
         var plan = host.NewPlan();
+        plan.IsActivated = true;
         File.WriteAllText(Path.Combine(plan.PathToBackup, "a.txt"), "a");
-        Directory.CreateDirectory(Path.Combine(plan.PathToBackup, "sub"));
-        File.WriteAllText(Path.Combine(plan.PathToBackup, "sub", "b.txt"), "b");
-        manager.AddBackupPlan(plan);
+        var oldest = Path.Combine(plan.PathToSave, "oldest.zip");
+        File.WriteAllText(oldest, "oldest");
+        plan.LatestBackups.Add(oldest);
+        var archive = TestHost.ArchivePath(plan);
+        File.WriteAllText(archive, "yesterday");
+        File.SetCreationTime(archive, DateTime.Now.AddDays(-1));
+        host.WritePlans(plan);
 
-        await host.Get<BackupPlanActivatorService>().StartBackupPlan(plan);
+        var loaded = (await host.Start()).GetBackupPlan(plan.Id);
 
-        await TestHost.WaitFor(() => plan.Status == BackupStatus.Working);
-        Assert.True(plan.IsActivated);
-        Assert.Equal(["a.txt", "b.txt"], TestHost.EntryNames(TestHost.ArchivePath(plan)).Order());
+        await TestHost.WaitFor(() => loaded.Status == BackupStatus.Working);
+        var dated = archive.Replace(".zip", $".{DateTime.Now:yy-MM-dd}.zip");
+        Assert.Equal("yesterday", File.ReadAllText(dated));
+        Assert.Equal([dated], loaded.LatestBackups);
+        Assert.False(File.Exists(oldest));
+        Assert.Equal(["a.txt"], TestHost.EntryNames(archive));
+    }
+
+    [Fact]
+    public async Task Sync_CorruptedArchive_IsSetAsideAndRebuilt()
+    {
+        await using var host = new TestHost();
+        var plan = host.NewPlan();
+        plan.IsActivated = true;
+        File.WriteAllText(Path.Combine(plan.PathToBackup, "a.txt"), "a");
+        var archive = TestHost.ArchivePath(plan);
+        File.WriteAllText(archive, "not a zip");
+        host.WritePlans(plan);
+
+        var loaded = (await host.Start()).GetBackupPlan(plan.Id);
+
+        await TestHost.WaitFor(() => loaded.Status == BackupStatus.Working);
+        var corrupted = archive.Replace(".zip", $".{DateTime.Now:yy-MM-dd}-corrupted.zip");
+        Assert.Equal("not a zip", File.ReadAllText(corrupted));
+        Assert.Contains(corrupted, loaded.LatestBackups);
+        Assert.Contains(loaded.ErrorMsgs, x => x.GetTitle() == "Backup file corrupted.");
+        Assert.Equal(["a.txt"], TestHost.EntryNames(archive));
+    }
+
+    [Fact]
+    public async Task StartupCheck_RestartsActivePlansAndDeactivatesThoseWithMissingFolder()
+    {
+        await using var host = new TestHost();
+        var healthy = host.NewPlan("Healthy");
+        healthy.IsActivated = true;
+        var missing = host.NewPlan("Missing");
+        missing.IsActivated = true;
+        Directory.Delete(missing.PathToBackup);
+        var locked = host.NewPlan("Locked", new BackupPlanOptions { UsesAuthentication = true });
+        locked.IsActivated = true;
+        locked.EncryptedPassword = BackupEncryptionManager.HashPassword("password1");
+        host.WritePlans(healthy, missing, locked);
+
+        var manager = await host.Start();
+
+        await TestHost.WaitFor(() => manager.GetBackupPlan(healthy.Id).Status == BackupStatus.Working);
+        var deactivated = manager.GetBackupPlan(missing.Id);
+        Assert.False(deactivated.IsActivated);
+        var entry = Assert.Single(deactivated.ErrorMsgs);
+        Assert.Equal((ErrorTextType.Error, "Backup path does not exist"), (entry.GetErrorTextType(), entry.GetTitle()));
+        Assert.Equal(BackupStatus.AWAITING, manager.GetBackupPlan(locked.Id).Status);
+        Assert.Contains("Backup needs attention", host.Get<ISnackbar>().ShownSnackbars.Select(x => x.Message));
+    }
+
+    [Fact]
+    public async Task PasswordPlan_EncryptsEntriesAndChecksPasswordAgainstHash()
+    {
+        await using var host = new TestHost();
+        var plan = host.NewPlan(options: new BackupPlanOptions { UsesAuthentication = true, Password = "password1" });
+        plan.EncryptedPassword = BackupEncryptionManager.HashPassword("password1");
+        File.WriteAllText(Path.Combine(plan.PathToBackup, "secret.txt"), "secret");
+
+        await StartAndSync(host, plan);
+
+        using (var zip = new ZipFile(TestHost.ArchivePath(plan)) { Password = "password1" })
+        {
+            var entry = zip.Cast<ZipEntry>().Single(x => x.IsFile);
+            Assert.Equal((true, 256), (entry.IsCrypted, entry.AESKeySize));
+            Assert.Equal("secret", new StreamReader(zip.GetInputStream(entry)).ReadToEnd());
+        }
+
+        var encryption = host.Get<BackupEncryptionManager>();
+        Assert.True(encryption.TryEncryptBackupPlan("password1", plan.Id));
+        Assert.False(encryption.TryEncryptBackupPlan("password2", plan.Id));
+        Assert.False(encryption.TryEncryptBackupPlan(string.Empty, plan.Id));
+    }
+
+    [Fact]
+    public async Task SavedPlan_KeepsOptionsAfterRestart()
+    {
+        string json;
+        var plan = new BackupPlan();
+        await using (var first = new TestHost())
+        {
+            plan = first.NewPlan(options: new BackupPlanOptions
+            {
+                Overwrite = true,
+                Filter = [new Filter { FilterType = FilterType.Photo, Filters = ["*.jpg"], IsActive = true }]
+            });
+            (await first.Start()).AddBackupPlan(plan);
+            await TestHost.WaitFor(() => File.ReadAllText(first.BackupFile).Contains("*.jpg"));
+            json = File.ReadAllText(first.BackupFile);
+        }
+
+        await using var second = new TestHost();
+        File.WriteAllText(second.BackupFile, json);
+        var loaded = (await second.Start()).GetBackupPlan(plan.Id);
+
+        Assert.True(loaded.Options.Overwrite);
+        var filter = Assert.Single(loaded.Options.Filter);
+        Assert.Equal(FilterType.Photo, filter.FilterType);
+        Assert.Equal(["*.jpg"], filter.Filters);
+    }
+
+    [Fact]
+    public async Task SettingsProvider_SavesChosenLanguage()
+    {
+        await using var host = new TestHost();
+        var settings = host.Get<SettingsProvider>();
+
+        settings.CurrentCultureString = "de-DE";
+        await settings.SaveSettings();
+
+        Assert.Contains("\"CurrentCultureString\": \"de-DE\"", File.ReadAllText(Path.Combine(host.DataFolder, "settings.json")));
     }
 }

@@ -61,8 +61,8 @@ public partial class App : Application
         services.AddSingleton<MainWindow>().AddSingleton<DeepLinkService>();
         _serviceProvider = services.BuildServiceProvider();
 
-        // The activator must exist before the plans finish loading, since its startup check runs
-        // on InitFinished; the background loop starts in its constructor.
+        // The activator runs the startup check once the plans have loaded; the background loop
+        // starts in its constructor.
         _serviceProvider.GetRequiredService<BackupPlanActivatorService>();
         _serviceProvider.GetRequiredService<BackupBackgroundService>();
         _serviceProvider.GetRequiredService<DeepLinkService>().Start();

@@ -44,6 +44,23 @@ public class BackupEngineTests
         Assert.Equal(["new.txt", "renamed.txt"], TestHost.EntryNames(archive).Order());
     }
 
+    [Theory]
+    [InlineData(true, new[] { "a.txt" })]
+    [InlineData(false, new[] { ".hidden", "a.txt", "b.tmp" })]
+    public async Task Sync_LeavesOutHiddenAndTempFilesOnlyWhenFiltered(bool filtered, string[] expected)
+    {
+        await using var host = new TestHost();
+        var plan = host.NewPlan(options: new BackupPlanOptions { FilterHiddenFiles = filtered, FilterTempFiles = filtered });
+        foreach (var name in new[] { ".hidden", "a.txt", "b.tmp" })
+        {
+            File.WriteAllText(Path.Combine(plan.PathToBackup, name), name);
+        }
+
+        await StartAndSync(host, plan);
+
+        Assert.Equal(expected, TestHost.EntryNames(TestHost.ArchivePath(plan)).Order());
+    }
+
     [Fact]
     public async Task Sync_ArchiveFromEarlierDay_MovesToDatedNameAndDropsOldestPastLimit()
     {
@@ -64,7 +81,7 @@ public class BackupEngineTests
         await TestHost.WaitFor(() => loaded.Status == BackupStatus.Working);
         var dated = archive.Replace(".zip", $".{DateTime.Now:yy-MM-dd}.zip");
         Assert.Equal("yesterday", File.ReadAllText(dated));
-        Assert.Equal([dated], loaded.LatestBackups);
+        Assert.Equal([dated], loaded.LatestBackups.ToList());
         Assert.False(File.Exists(oldest));
         Assert.Equal(["a.txt"], TestHost.EntryNames(archive));
     }

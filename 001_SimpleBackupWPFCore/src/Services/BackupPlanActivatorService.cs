@@ -19,6 +19,7 @@ public class BackupPlanActivatorService
     private readonly BackupPlanManager _backupPlanManager;
     private readonly MessageHub _messageHub;
     private readonly BackupEncryptionManager _backupEncryptionManager;
+    private int _startupCheckStarted;
 
     public BackupPlanActivatorService(FileWatcherService fileWatcherService, ILogger<BackupPlanActivatorService> logger, IStringLocalizer<SimpleBackupResources> localizer, BackupPlanManager backupPlanManager, MessageHub messageHub, BackupEncryptionManager backupEncryptionManager)
     {
@@ -29,9 +30,13 @@ public class BackupPlanActivatorService
         _messageHub = messageHub;
         _backupEncryptionManager = backupEncryptionManager;
 
-        // Subscribing here means the startup check only runs if this service is constructed before
-        // the manager raises InitFinished; a later subscriber misses the event.
+        // The manager starts loading in its own constructor, so loading may finish before this
+        // subscription; the startup check then runs here instead of on the event.
         _backupPlanManager.PropertyChanged += BackupPlanManagerOnPropertyChanged;
+        if (_backupPlanManager.InitFinished)
+        {
+            BackupPlanManagerOnPropertyChanged(_backupPlanManager, new PropertyChangedEventArgs(nameof(BackupPlanManager.InitFinished)));
+        }
     }
 
     /// <summary>
@@ -40,7 +45,8 @@ public class BackupPlanActivatorService
     /// </summary>
     private async void BackupPlanManagerOnPropertyChanged(object sender, PropertyChangedEventArgs e)
     {
-        if (e.PropertyName == "InitFinished")
+        // Runs once, whether the event or the constructor got here first.
+        if (e.PropertyName == "InitFinished" && Interlocked.Exchange(ref _startupCheckStarted, 1) == 0)
         {
             await CheckBackupsIntegrity();
         }

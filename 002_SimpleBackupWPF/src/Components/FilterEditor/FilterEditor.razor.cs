@@ -168,7 +168,7 @@ public class FilterEditor : ComponentBase
                 Filters.RemoveAll(x => x.FilterType == obj.FilterType);
             }
             Filters.Add(obj);
-            CustomFileTypes = obj.FilterType == FilterType.Custom ? obj.Filters : CustomFileTypes;
+            CustomFileTypes = obj.FilterType == FilterType.Custom ? obj.Filters.ToList() : CustomFileTypes;
         }
         else
         {

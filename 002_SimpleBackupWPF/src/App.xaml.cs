@@ -20,7 +20,7 @@ namespace SimpleBackupWPF;
 /// </summary>
 public partial class App : Application
 {
-    private const string DeepLinkShow = "com.pelmerel.backuplite://show";
+    private const string DeepLinkScheme = "com.pelmerel.backuplite://";
 
     private Mutex? _instanceMutex;
     private ServiceProvider? _serviceProvider;
@@ -32,7 +32,7 @@ public partial class App : Application
         _instanceMutex = new Mutex(true, "pelmerel-backuplite.instance", out var isFirstInstance);
         if (!isFirstInstance)
         {
-            SendToRunningInstance(e.Args.FirstOrDefault(x => x.StartsWith("com.pelmerel.backuplite://")) ?? DeepLinkShow);
+            SendToRunningInstance(e.Args.FirstOrDefault(x => x.StartsWith(DeepLinkScheme)) ?? DeepLinkScheme + "show");
             Shutdown();
             return;
         }

@@ -20,8 +20,6 @@ namespace SimpleBackupWPF;
 /// </summary>
 public partial class App : Application
 {
-    private const string DeepLinkScheme = "com.pelmerel.backuplite://";
-
     private Mutex? _instanceMutex;
     private ServiceProvider? _serviceProvider;
 
@@ -29,10 +27,10 @@ public partial class App : Application
     {
         base.OnStartup(e);
 
-        _instanceMutex = new Mutex(true, "pelmerel-backuplite.instance", out var isFirstInstance);
+        _instanceMutex = new Mutex(true, "SimpleBackupWPF.instance", out var isFirstInstance);
         if (!isFirstInstance)
         {
-            SendToRunningInstance(e.Args.FirstOrDefault(x => x.StartsWith(DeepLinkScheme)) ?? DeepLinkScheme + "show");
+            SendToRunningInstance(e.Args.FirstOrDefault(x => x.StartsWith(DeepLinkService.Scheme)) ?? DeepLinkService.Scheme + "show");
             Shutdown();
             return;
         }
@@ -91,7 +89,7 @@ public partial class App : Application
     {
         try
         {
-            using var client = new NamedPipeClientStream(".", "pelmerel-backuplite.icp-handler", PipeDirection.Out);
+            using var client = new NamedPipeClientStream(".", DeepLinkService.PipeName, PipeDirection.Out);
             client.Connect(3000);
             using var writer = new StreamWriter(client);
             writer.Write(message);

@@ -22,9 +22,9 @@ namespace SimpleBackupWPF.Tests;
 public class DataFolderCollection;
 
 /// <summary>
-/// Composes the core the way the program's start does, in a BunitContext, over a fresh data folder
-/// (XDG_DATA_HOME is LocalApplicationData on Linux) with an empty backup.json, as the program's
-/// start does; the configuration class needs Task Scheduler, so the settings are a plain value.
+/// Composes the services the way the program's start does, in a BunitContext, over a fresh data
+/// folder (XDG_DATA_HOME is LocalApplicationData on Linux) with an empty backup.json. The settings
+/// are a plain value, since their configuration class needs Task Scheduler.
 /// </summary>
 public sealed class TestHost : IAsyncDisposable
 {
@@ -102,11 +102,11 @@ public sealed class TestHost : IAsyncDisposable
     /// <summary>
     /// The file names held by the plan's archive, or none while it is missing or being written.
     /// </summary>
-    public static List<string> EntryNames(string archive, string? password = null)
+    public static List<string> EntryNames(string archive)
     {
         try
         {
-            using var zip = new ZipFile(File.OpenRead(archive)) { Password = password };
+            using var zip = new ZipFile(File.OpenRead(archive));
             return zip.Cast<ZipEntry>().Where(x => x.IsFile).Select(x => Path.GetFileName(x.Name)).ToList();
         }
         catch (Exception)

@@ -13,6 +13,17 @@ namespace SimpleBackupWPF.Services;
 /// </summary>
 public class DeepLinkService : IDisposable
 {
+    #region Public Constants
+
+    /// <summary>
+    /// Every message starts with this scheme, followed by its command.
+    /// </summary>
+    public const string Scheme = "com.pelmerel.backuplite://";
+
+    public const string PipeName = "pelmerel-backuplite.icp-handler";
+
+    #endregion
+
     #region Private Fields
 
     private readonly MainWindow _mainWindow;
@@ -77,7 +88,7 @@ public class DeepLinkService : IDisposable
     private NamedPipeServerStream CreateServer()
     {
         return NamedPipeServerStreamAcl.Create(
-            "pelmerel-backuplite.icp-handler",
+            PipeName,
             PipeDirection.InOut,
             NamedPipeServerStream.MaxAllowedServerInstances,
             PipeTransmissionMode.Byte,
@@ -116,7 +127,7 @@ public class DeepLinkService : IDisposable
     {
         if (await IsValidMessage(message))
         {
-            string[] messageParts = message.Split("com.pelmerel.backuplite://");
+            string[] messageParts = message.Split(Scheme);
             if (messageParts.Length > 1)
             {
                 await ProcessCommand(messageParts[1]);
@@ -149,7 +160,7 @@ public class DeepLinkService : IDisposable
     /// </summary>
     private Task<bool> IsValidMessage(string message)
     {
-        if (!message.StartsWith("com.pelmerel.backuplite://"))
+        if (!message.StartsWith(Scheme))
         {
             return Task.FromResult(false);
         }

@@ -33,16 +33,17 @@ public class BackupEngineTests
         var archive = TestHost.ArchivePath(plan);
 
         File.WriteAllText(Path.Combine(plan.PathToBackup, "new.txt"), "c");
-        await TestHost.WaitFor(() => TestHost.EntryNames(archive).Contains("new.txt"));
+        await WaitForEntries(archive, "gone.txt", "new.txt", "old.txt");
 
         File.Move(Path.Combine(plan.PathToBackup, "old.txt"), Path.Combine(plan.PathToBackup, "renamed.txt"));
-        await TestHost.WaitFor(() => TestHost.EntryNames(archive).Contains("renamed.txt"));
-        Assert.DoesNotContain("old.txt", TestHost.EntryNames(archive));
+        await WaitForEntries(archive, "gone.txt", "new.txt", "renamed.txt");
 
         File.Delete(Path.Combine(plan.PathToBackup, "gone.txt"));
-        await TestHost.WaitFor(() => !TestHost.EntryNames(archive).Contains("gone.txt"));
-        Assert.Equal(["new.txt", "renamed.txt"], TestHost.EntryNames(archive).Order());
+        await WaitForEntries(archive, "new.txt", "renamed.txt");
     }
+
+    private static Task WaitForEntries(string archive, params string[] names) =>
+        TestHost.WaitFor(() => TestHost.EntryNames(archive).Order().SequenceEqual(names));
 
     [Theory]
     [InlineData(true, new[] { "a.txt" })]
@@ -123,13 +124,14 @@ public class BackupEngineTests
 
         var manager = await host.Start();
 
-        await TestHost.WaitFor(() => manager.GetBackupPlan(healthy.Id).Status == BackupStatus.Working);
+        // The check's last step; snackbars hide again after a few seconds.
+        await TestHost.WaitFor(() => host.Get<ISnackbar>().ShownSnackbars.Any(x => x.Message == "Backup needs attention"));
         var deactivated = manager.GetBackupPlan(missing.Id);
         Assert.False(deactivated.IsActivated);
         var entry = Assert.Single(deactivated.ErrorMsgs);
         Assert.Equal((ErrorTextType.Error, "Backup path does not exist"), (entry.GetErrorTextType(), entry.GetTitle()));
         Assert.Equal(BackupStatus.AWAITING, manager.GetBackupPlan(locked.Id).Status);
-        Assert.Contains("Backup needs attention", host.Get<ISnackbar>().ShownSnackbars.Select(x => x.Message));
+        await TestHost.WaitFor(() => manager.GetBackupPlan(healthy.Id).Status == BackupStatus.Working);
     }
 
     [Fact]

@@ -148,6 +148,9 @@ public sealed class TestHost : IAsyncDisposable
         }
 
         await Context.DisposeAsync();
+        // Saves of the plan list are not awaited and retry every 250 ms while the file is busy,
+        // reading the data folder again each time: they must land before the next test moves it.
+        await Task.Delay(750);
         try
         {
             Directory.Delete(Root, true);

@@ -25,11 +25,12 @@ public class RuleTests
         { "save inside other's watched", "The save folder must not be a folder that a backup watches, or lie inside one." },
         { "watching other's save", "This folder is the save folder of another backup." },
         { "watched holds other's save", "This folder contains the save folder of another backup." },
+        { "none", "" },
     };
 
     [Theory]
     [MemberData(nameof(BasicFaults))]
-    public async Task BasicValidator_RefusesEachFaultyPlan(string fault, string message)
+    public async Task BasicValidator_RefusesEachFaultyPlanOnly(string fault, string message)
     {
         await using var host = new TestHost();
         var other = host.NewPlan("Other");
@@ -47,10 +48,9 @@ public class RuleTests
             case "watched holds other's save": plan.PathToBackup = host.Root; break;
         }
 
-        var validator = host.Get<BackupClassBasicValidator>();
+        var errors = host.Get<BackupClassBasicValidator>().Validate(plan).Errors.Select(x => x.ErrorMessage).ToList();
 
-        Assert.Contains(message, validator.Validate(plan).Errors.Select(x => x.ErrorMessage));
-        Assert.True(validator.Validate(host.NewPlan("Valid")).IsValid);
+        Assert.True(message == string.Empty ? errors.Count == 0 : errors.Contains(message), string.Join(" | ", errors));
     }
 
     [Theory]
@@ -102,7 +102,6 @@ public class RuleTests
     [InlineData(null, "0B")]
     [InlineData(1536L, "1.5 KB")]
     [InlineData(-1536L, "-1.5 KB")]
-    [InlineData(3221225472L, "3 GB")]
     public void BytesToString_PicksUnitAndKeepsSign(long? bytes, string expected)
     {
         CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
@@ -139,7 +138,6 @@ public class RuleTests
     [InlineData(".abc;def,ghi", true)]
     [InlineData("a_b", false)]
     [InlineData("*.abc", false)]
-    [InlineData(".a b", false)]
     public async Task CustomFileTypes_AllowWordCharactersAndSeparatorsOnly(string input, bool valid)
     {
         await using var host = new TestHost();

@@ -146,16 +146,15 @@ public class RuleTests
     }
 
     [Fact]
-    public async Task CustomFileTypeInput_NormalizesEntriesAndSkipsDuplicatesAndInvalidInput()
+    public async Task CustomFileTypeInput_AddsNormalizedEntriesToPlanSkippingDuplicatesAndInvalidInput()
     {
         await using var host = new TestHost();
-        var plan = new BackupPlan();
+        var plan = new BackupPlan { Options = { Filter = [new Filter { FilterType = FilterType.Custom, Filters = ["*.old"], IsActive = true }] } };
         var editor = host.Render<FilterEditor>(p => p
             .Add(x => x.Backup, plan)
             .Add(x => x.OnFilterChanged, (List<Filter> filters) => plan.Options.Filter = filters));
 
-        editor.FindAll(".flip-card-front .filterCard")[4].Click();
-        foreach (var input in new[] { ".abc;def", "*.abc", "a_b" })
+        foreach (var input in new[] { ".abc;def", "*.abc", "a_b", "ghi" })
         {
             editor.Find("input").Input(input);
             editor.Find("input").KeyDown(new KeyboardEventArgs { Code = "Enter" });
@@ -163,6 +162,6 @@ public class RuleTests
 
         var custom = Assert.Single(plan.Options.Filter);
         Assert.Equal(FilterType.Custom, custom.FilterType);
-        Assert.Equal(["*.abc", "*.def"], custom.Filters);
+        Assert.Equal(["*.old", "*.abc", "*.def", "*.ghi"], custom.Filters);
     }
 }

@@ -153,7 +153,9 @@ public class FilterEditor : ComponentBase
         // for editing.
         _customFileType = string.Empty;
 
-        StateHasChanged();
+        // Reported like a toggled card, so the plan's filter list takes the custom category with
+        // the new entries.
+        FilterChanged(_customFilter);
     }
 
     private void FilterChanged(Filter obj)

@@ -127,7 +127,7 @@ public class BackupEngineTests
         // The check's last step; snackbars hide again after a few seconds.
         await TestHost.WaitFor(() => host.Get<ISnackbar>().ShownSnackbars.Any(x => x.Message == "Backup needs attention"));
         var deactivated = manager.GetBackupPlan(missing.Id);
-        Assert.False(deactivated.IsActivated);
+        Assert.Equal((false, BackupStatus.Error), (deactivated.IsActivated, deactivated.Status));
         var entry = Assert.Single(deactivated.ErrorMsgs);
         Assert.Equal((ErrorTextType.Error, "Backup path does not exist"), (entry.GetErrorTextType(), entry.GetTitle()));
         Assert.Equal(BackupStatus.AWAITING, manager.GetBackupPlan(locked.Id).Status);

@@ -109,9 +109,10 @@ public class BackupPlanActivatorService
                 if (backup.IsActivated)
                 {
                     _messageHub.CreateMessage(_localizer["Backup path for {backup.Name} does not exist anymore. Deactivating..."].ToString().Replace("{backup.Name}", backup.Name), _localizer["Backup path does not exist"], Severity.Warning);
-                    backup.Status = BackupStatus.Error;
                     backup.ErrorMsgs.Add(new ErrorTextClass(_localizer["Backup path does not exist"], _localizer["Backup path for {backup.Name} does not exist anymore. Deactivating..."].ToString().Replace("{backup.Name}", backup.Name), ErrorTextType.Error));
                     await StopBackupPlan(backup);
+                    // Stopping leaves a plan Idle, so the error status is set afterwards.
+                    backup.Status = BackupStatus.Error;
                 }
             }
 
@@ -121,11 +122,11 @@ public class BackupPlanActivatorService
                 if (backup.IsActivated)
                 {
                     _messageHub.CreateMessage(_localizer["Save path for {backup.Name} does not exist anymore. Deactivating..."].ToString().Replace("{backup.Name}", backup.Name), _localizer["Save path does not exist"], Severity.Warning);
-                    backup.Status = BackupStatus.Error;
                     backup.ErrorMsgs.Add(new ErrorTextClass(_localizer["Save path does not exist"], _localizer["Save path for {backup.Name} does not exist anymore. Deactivating..."].ToString().Replace("{backup.Name}", backup.Name), ErrorTextType.Error));
                     // A plan missing both folders is reported twice but stopped only once, since
                     // the first stop clears IsActivated before this check.
                     await StopBackupPlan(backup);
+                    backup.Status = BackupStatus.Error;
                 }
             }
 

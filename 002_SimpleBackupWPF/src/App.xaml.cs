@@ -4,6 +4,7 @@ using Bromix.Blazor.BrowserAPI;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
+using Microsoft.Win32;
 using MudBlazor.Services;
 using SimpleBackupWPF.Components.FilterEditor;
 using SimpleBackupWPF.Core;
@@ -34,6 +35,8 @@ public partial class App : Application
             Shutdown();
             return;
         }
+
+        RegisterScheme();
 
         // BackupPlanManager and SettingsProvider read and write their files in this folder, and
         // loading the plans needs backup.json to exist.
@@ -80,6 +83,19 @@ public partial class App : Application
     {
         _serviceProvider?.DisposeAsync().AsTask().Wait();
         base.OnExit(e);
+    }
+
+    /// <summary>
+    /// A toast's link then starts a second instance with the link as its argument, which hands it
+    /// over the pipe.
+    /// </summary>
+    private static void RegisterScheme()
+    {
+        using var key = Registry.CurrentUser.CreateSubKey($@"Software\Classes\{DeepLinkService.Scheme.TrimEnd(':', '/')}");
+        key.SetValue(string.Empty, "URL:DorviTro");
+        key.SetValue("URL Protocol", string.Empty);
+        using var command = key.CreateSubKey(@"shell\open\command");
+        command.SetValue(string.Empty, $"\"{Environment.ProcessPath}\" \"%1\"");
     }
 
     /// <summary>

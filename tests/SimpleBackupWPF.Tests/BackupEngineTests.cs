@@ -67,6 +67,7 @@ public class BackupEngineTests
     {
         await using var host = new TestHost();
         var plan = host.NewPlan();
+        plan.PathToSave = host.NewFolder("store.zipped");
         plan.IsActivated = true;
         File.WriteAllText(Path.Combine(plan.PathToBackup, "a.txt"), "a");
         var oldest = Path.Combine(plan.PathToSave, "oldest.zip");
@@ -80,7 +81,7 @@ public class BackupEngineTests
         var loaded = (await host.Start()).GetBackupPlan(plan.Id);
 
         await TestHost.WaitFor(() => loaded.Status == BackupStatus.Working);
-        var dated = archive.Replace(".zip", $".{DateTime.Now:yy-MM-dd}.zip");
+        var dated = Path.Combine(plan.PathToSave, $"{plan.Id}-Backup.{DateTime.Now:yy-MM-dd}.zip");
         Assert.Equal("yesterday", File.ReadAllText(dated));
         Assert.Equal([dated], loaded.LatestBackups.ToList());
         Assert.False(File.Exists(oldest));
@@ -158,7 +159,7 @@ public class BackupEngineTests
     }
 
     [Fact]
-    public async Task SavedPlan_KeepsOptionsAfterRestart()
+    public async Task SavedPlan_KeepsOptionsAndLastRunAfterRestart()
     {
         string json;
         var plan = new BackupPlan();
@@ -178,6 +179,7 @@ public class BackupEngineTests
         File.WriteAllText(second.BackupFile, json);
         var loaded = (await second.Start()).GetBackupPlan(plan.Id);
 
+        Assert.Equal(plan.TimeStamp, loaded.TimeStamp);
         Assert.True(loaded.Options.Overwrite);
         var filter = Assert.Single(loaded.Options.Filter);
         Assert.Equal(FilterType.Photo, filter.FilterType);

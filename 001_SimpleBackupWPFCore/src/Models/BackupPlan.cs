@@ -33,7 +33,7 @@ namespace SimpleBackupWPF.Core.Models
 
         public string EncryptedPassword { get; set; } = string.Empty;
 
-        public DateTime TimeStamp { get; private set; } = DateTime.Now;
+        [JsonInclude] public DateTime TimeStamp { get; private set; } = DateTime.Now;
 
         [JsonInclude] public LimitList LatestBackups { get; private init; } = new LimitList();
 

@@ -94,11 +94,10 @@ public sealed class BackupSystem
         var fileBackupPath = task.BackupFilePath;
         const string fileExtension = ".zip";
 
-        // Only the first ".zip" substring anywhere in the path matters here, and every occurrence
-        // is replaced. Example: "C:\b\plan.zip" moved on a day formatted 24-03-05 becomes
-        // "C:\b\plan.24-03-05.zip", or "C:\b\plan.24-03-05-corrupted.zip" when extraPathInfo is
-        // "corrupted".
-        var newDirectoryForOldBackup = fileBackupPath.Replace(fileExtension, $".{DateTime.Now:yy-MM-dd}{(string.IsNullOrEmpty(extraPathInfo) ? string.Empty : "-" + extraPathInfo)}.zip");
+        // Only the archive's own file name takes the date. Example: "C:\b\plan.zip" moved on a day
+        // formatted 24-03-05 becomes "C:\b\plan.24-03-05.zip", or "C:\b\plan.24-03-05-corrupted.zip"
+        // when extraPathInfo is "corrupted".
+        var newDirectoryForOldBackup = Path.ChangeExtension(fileBackupPath, $"{DateTime.Now:yy-MM-dd}{(string.IsNullOrEmpty(extraPathInfo) ? string.Empty : "-" + extraPathInfo)}{fileExtension}");
 
         // Overwrite is true, so moving a second corrupted archive on the same day replaces the
         // earlier dated copy of that name.

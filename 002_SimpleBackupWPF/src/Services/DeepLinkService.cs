@@ -130,7 +130,7 @@ public class DeepLinkService : IDisposable
             string[] messageParts = message.Split(Scheme);
             if (messageParts.Length > 1)
             {
-                await ProcessCommand(messageParts[1]);
+                await ProcessCommand(messageParts[1].TrimEnd('/'));
             }
         }
     }
@@ -140,8 +140,8 @@ public class DeepLinkService : IDisposable
     /// </summary>
     private Task ProcessCommand(string command)
     {
-        // The match is exact and case-sensitive: a trailing newline or slash means nothing is
-        // done.
+        // The match is exact and case-sensitive: a trailing newline means nothing is done. A
+        // trailing slash, as a toast's link has, was already cut off with the message.
         if (command == "show")
         {
             // Show must run on the UI thread, and this method runs on the pipe worker thread, so

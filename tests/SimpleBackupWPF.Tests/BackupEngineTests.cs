@@ -102,7 +102,7 @@ public class BackupEngineTests
         var loaded = (await host.Start()).GetBackupPlan(plan.Id);
 
         await TestHost.WaitFor(() => loaded.Status == BackupStatus.Working);
-        var corrupted = archive.Replace(".zip", $".{DateTime.Now:yy-MM-dd}-corrupted.zip");
+        var corrupted = Path.Combine(plan.PathToSave, $"{plan.Id}-Backup.{DateTime.Now:yy-MM-dd}-corrupted.zip");
         Assert.Equal("not a zip", File.ReadAllText(corrupted));
         Assert.Contains(corrupted, loaded.LatestBackups);
         Assert.Contains(loaded.ErrorMsgs, x => x.GetTitle() == "Backup file corrupted.");

@@ -141,7 +141,7 @@ public class DeepLinkService : IDisposable
     private Task ProcessCommand(string command)
     {
         // The match is exact and case-sensitive: a trailing newline means nothing is done. A
-        // trailing slash, as a toast's link has, was already cut off with the message.
+        // trailing slash, as a toast's link has, is already dropped by ProcessMessage.
         if (command == "show")
         {
             // Show must run on the UI thread, and this method runs on the pipe worker thread, so

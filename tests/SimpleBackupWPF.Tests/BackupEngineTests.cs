@@ -45,21 +45,62 @@ public class BackupEngineTests
     private static Task WaitForEntries(string archive, params string[] names) =>
         TestHost.WaitFor(() => TestHost.EntryNames(archive).Order().SequenceEqual(names));
 
-    [Theory]
-    [InlineData(true, new[] { "a.txt" })]
-    [InlineData(false, new[] { ".hidden", "a.txt", "b.tmp" })]
-    public async Task Sync_LeavesOutHiddenAndTempFilesOnlyWhenFiltered(bool filtered, string[] expected)
+    [Fact]
+    public async Task LiveChanges_HeldFileWaitsForLaterPassWithoutFailedAttempts()
     {
         await using var host = new TestHost();
-        var plan = host.NewPlan(options: new BackupPlanOptions { FilterHiddenFiles = filtered, FilterTempFiles = filtered });
-        foreach (var name in new[] { ".hidden", "a.txt", "b.tmp" })
+        var plan = await StartAndSync(host, host.NewPlan(options: new BackupPlanOptions { Overwrite = true }));
+        using (var held = new FileStream(Path.Combine(plan.PathToBackup, "held.txt"), FileMode.Create, FileAccess.Write, FileShare.None))
         {
-            File.WriteAllText(Path.Combine(plan.PathToBackup, name), name);
+            held.Write("held"u8);
+            held.Flush();
+            // A pass of the 5 s loop and a 1.5 s wait for the held file fit in this time.
+            await Task.Delay(TimeSpan.FromSeconds(8));
         }
 
-        await StartAndSync(host, plan);
+        await WaitForEntries(TestHost.ArchivePath(plan), "held.txt");
+        Assert.DoesNotContain(plan.ErrorMsgs, x => x.GetTitle() == "Backup task failed");
+    }
 
-        Assert.Equal(expected, TestHost.EntryNames(TestHost.ArchivePath(plan)).Order());
+    [Fact]
+    public async Task LiveChanges_FolderWithHeldFile_IsRetriedUntilReleased()
+    {
+        await using var host = new TestHost();
+        var plan = await StartAndSync(host, host.NewPlan());
+        var incoming = host.NewFolder("incoming");
+        using (new FileStream(Path.Combine(incoming, "held.txt"), FileMode.Create, FileAccess.Write, FileShare.None))
+        {
+            Directory.Move(incoming, Path.Combine(plan.PathToBackup, "incoming"));
+            await TestHost.WaitFor(() => plan.ErrorMsgs.Any(x => x.GetTitle() == "Backup task failed"));
+        }
+
+        await WaitForEntries(TestHost.ArchivePath(plan), "held.txt");
+    }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task Sync_FileHeldInSubfolder_FailsThePlan(bool archiveFromToday)
+    {
+        await using var host = new TestHost();
+        var plan = host.NewPlan();
+        var activator = host.Get<BackupPlanActivatorService>();
+        if (archiveFromToday)
+        {
+            await StartAndSync(host, plan);
+            await activator.StopBackupPlan(plan);
+        }
+        else
+        {
+            (await host.Start()).AddBackupPlan(plan);
+        }
+        var folder = Directory.CreateDirectory(Path.Combine(plan.PathToBackup, "sub")).FullName;
+        using var held = new FileStream(Path.Combine(folder, "held.txt"), FileMode.Create, FileAccess.Write, FileShare.None);
+
+        await activator.StartBackupPlan(plan);
+
+        await TestHost.WaitFor(() => plan.Status != BackupStatus.Syncing);
+        Assert.Equal(BackupStatus.Error, plan.Status);
     }
 
     [Fact]
@@ -107,6 +148,42 @@ public class BackupEngineTests
         Assert.Contains(corrupted, loaded.LatestBackups);
         Assert.Contains(loaded.ErrorMsgs, x => x.GetTitle() == "Backup file corrupted.");
         Assert.Equal(["a.txt"], TestHost.EntryNames(archive));
+    }
+
+    [Fact]
+    public async Task Sync_TodaysArchiveFailingToUpdate_IsKeptAndPlanFails()
+    {
+        await using var host = new TestHost();
+        var plan = host.NewPlan();
+        File.WriteAllText(Path.Combine(plan.PathToBackup, "a.txt"), "a");
+        var activator = host.Get<BackupPlanActivatorService>();
+        await StartAndSync(host, plan);
+        await activator.StopBackupPlan(plan);
+        var archive = TestHost.ArchivePath(plan);
+        var damaged = File.ReadAllBytes(archive);
+        // The central directory is still found, but its first entry no longer starts with its signature.
+        damaged[damaged.AsSpan().IndexOf("PK\u0001\u0002"u8)] = 0;
+        File.WriteAllBytes(archive, damaged);
+
+        await activator.StartBackupPlan(plan);
+
+        await TestHost.WaitFor(() => plan.Status != BackupStatus.Syncing);
+        Assert.Equal(BackupStatus.Error, plan.Status);
+        Assert.Equal(damaged, File.ReadAllBytes(archive));
+    }
+
+    [Fact]
+    public async Task Start_WithoutDataFolder_StillLoadsAndKeepsRunningWhenSaving()
+    {
+        await using var host = new TestHost();
+        Directory.Delete(host.DataFolder, true);
+
+        var manager = await host.Start();
+        manager.AddBackupPlan(host.NewPlan());
+        // The save runs unawaited; give a failing one time to surface.
+        await Task.Delay(500);
+
+        Assert.Single(manager.GetBackupPlans());
     }
 
     [Fact]

@@ -72,7 +72,7 @@ public class BackupBackgroundService : IAsyncDisposable
 
         // The background thread does not follow UI culture changes, so the configured culture is
         // set here before localized messages are built.
-        CultureInfo.CurrentUICulture = CultureInfo.GetCultureInfo(cultureString);
+        CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo(cultureString);
         CultureInfo.CurrentUICulture = CultureInfo.GetCultureInfo(cultureString);
         CultureInfo.DefaultThreadCurrentCulture = CultureInfo.GetCultureInfo(cultureString);
         CultureInfo.DefaultThreadCurrentUICulture = CultureInfo.GetCultureInfo(cultureString);
@@ -132,8 +132,9 @@ public class BackupBackgroundService : IAsyncDisposable
                             task.BackupPlan.Id);
                         return;
                     }
-                    // Exclusive open keeps other writers out while updates are applied.
-                    var zipFile = new ZipFile(File.Open(zipFileName, FileMode.OpenOrCreate, FileAccess.ReadWrite,
+                    // Exclusive open keeps other writers out while updates are applied; the archive
+                    // is closed again even when an item throws.
+                    using var zipFile = new ZipFile(File.Open(zipFileName, FileMode.OpenOrCreate, FileAccess.ReadWrite,
                         FileShare.None));
                     zipFile.Password = task.BackupPlan.Options.UsesAuthentication
                         ? task.BackupPlan.Options.Password
@@ -154,9 +155,13 @@ public class BackupBackgroundService : IAsyncDisposable
                         // the archive even if a later one throws.
                         zipFile.BeginUpdate(archive);
                         CurrentTasks.TryAdd(item.BackupPlan.Id, item);
-                        // A locked source file is put back at the end of the queue; this same loop
-                        // picks it up again.
-                        await ProcessBackupTask(item, queue);
+                        // A locked source file is put back at the end of the queue and waits for
+                        // the next pass, so this loop does not meet it again at once.
+                        if (!await ProcessBackupTask(item, queue))
+                        {
+                            CurrentTasks.Remove(item.BackupPlan.Id, out _);
+                            break;
+                        }
                         await item.ExecuteAsync(zipFile, queue);
                         _planManager.BackupsChanged();
                         zipFile.CommitUpdate();
@@ -170,6 +175,7 @@ public class BackupBackgroundService : IAsyncDisposable
             catch (Exception e)
             {
                 _logger.LogError(e, "Error while processing backup task");
+                CurrentTasks.Remove(task.BackupPlan.Id, out _);
                 await task.BackupPlanLogManager.AddLogMessage(new ErrorTextClass(_localizer["error.processTasksTitle"],
                     _localizer["error.processTasks"], ErrorTextType.Error, LogBehaviour.None), task.BackupPlan.Id);
                 _messageHub.CreateMessage(_localizer["error.processTasksTitle"], "DorviTro", Severity.Error);
@@ -225,14 +231,17 @@ public class BackupBackgroundService : IAsyncDisposable
         }
     }
 
-    private async Task ProcessBackupTask(IBackupTask task, ConcurrentQueue<IBackupTask> queue)
+    /// <summary>
+    /// False when the changed file is locked and the task went back on the queue instead of running.
+    /// </summary>
+    private async Task<bool> ProcessBackupTask(IBackupTask task, ConcurrentQueue<IBackupTask> queue)
     {
         try
         {
             if (File.Exists(task.ChangedPath) && BackupHelperFunctions.IsFileLocked(new FileInfo(task.ChangedPath)))
             {
                 queue.Enqueue(task);
-                return;
+                return false;
             }
         }
         catch (Exception e)
@@ -241,6 +250,7 @@ public class BackupBackgroundService : IAsyncDisposable
         }
 
         await CheckAndLogBigTaskSize(task);
+        return true;
     }
 
     private Task Cancel()

@@ -25,13 +25,12 @@ public class BackupPlanLogManager
         switch (message.GetBehaviour())
         {
             case LogBehaviour.Stop:
+                // An unknown plan, such as one just removed, is left alone.
                 if (backupPlan != null)
                 {
                     await _activatorService.StopBackupPlan(backupPlan);
+                    _planManager.ChangeBackupStatus(backupPlanId, BackupStatus.Error);
                 }
-                // Runs even when the plan is unknown; ChangeBackupStatus uses First and throws for
-                // an unknown id.
-                _planManager.ChangeBackupStatus(backupPlanId, BackupStatus.Error);
                 break;
             case LogBehaviour.Restart:
                 if (backupPlan != null)

@@ -55,17 +55,24 @@ public class BackupPlanManager : ObservableObject
         }
 
         _logger.LogDebug("Initializing PlanManager...");
-        // Throws if the file or its folder does not exist, and the exception is lost in the
-        // unobserved background task, leaving InitFinished false.
-        string json = await File.ReadAllTextAsync(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DorviTro", "Data", "backup.json"));
-        // An empty file or a JSON null keeps the empty list.
-        if (!string.IsNullOrWhiteSpace(json))
+        // A missing file or folder, or a file that is no plan list, is logged and keeps the empty
+        // list, so loading still finishes.
+        try
         {
-            List<BackupPlan>? plans = JsonSerializer.Deserialize<List<BackupPlan>>(json);
-            if (plans != null)
+            string json = await File.ReadAllTextAsync(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DorviTro", "Data", "backup.json"));
+            // An empty file or a JSON null keeps the empty list.
+            if (!string.IsNullOrWhiteSpace(json))
             {
-                _backupPlans = plans;
+                List<BackupPlan>? plans = JsonSerializer.Deserialize<List<BackupPlan>>(json);
+                if (plans != null)
+                {
+                    _backupPlans = plans;
+                }
             }
+        }
+        catch (Exception e)
+        {
+            _logger.LogError(e, "Could not load the backup plans");
         }
 
         InitFinished = true;
@@ -137,17 +144,25 @@ public class BackupPlanManager : ObservableObject
     }
 
     /// <summary>
-    /// Async void: callers cannot await the write, and overlapping saves may finish in any order.
+    /// Async void: callers cannot await the write, and overlapping saves may finish in any order. A
+    /// failed write is logged, since nothing could catch it.
     /// </summary>
     public async void SaveBackups()
     {
         _logger.LogInformation("Saving backups");
-        // Polls every 250 ms while the file is locked, with no upper limit on waiting.
-        while (BackupHelperFunctions.IsFileLocked(new FileInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DorviTro", "Data", "backup.json"))))
+        try
         {
-            await Task.Delay(250);
+            // Polls every 250 ms while the file is locked, with no upper limit on waiting.
+            while (BackupHelperFunctions.IsFileLocked(new FileInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DorviTro", "Data", "backup.json"))))
+            {
+                await Task.Delay(250);
+            }
+            await File.WriteAllTextAsync(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DorviTro", "Data", "backup.json"), JsonSerializer.Serialize(_backupPlans, SerializerOptions.IntendedOptions));
         }
-        await File.WriteAllTextAsync(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DorviTro", "Data", "backup.json"), JsonSerializer.Serialize(_backupPlans, SerializerOptions.IntendedOptions));
+        catch (Exception e)
+        {
+            _logger.LogError(e, "Could not save the backup plans");
+        }
     }
 
     public void ChangeBackupStatus(Guid backupId, BackupStatus newBackupStatus)

@@ -137,7 +137,8 @@ public sealed class BackupSystem
 
                 try
                 {
-                    var z = new ZipFile(task.BackupFilePath)
+                    // Closed when this block is left, also when an update throws.
+                    using var z = new ZipFile(task.BackupFilePath)
                     {
                         Password = task.BackupPlan.Options.UsesAuthentication ? task.BackupPlan.Options.Password : null,
                         UseZip64 = UseZip64.Dynamic
@@ -162,8 +163,8 @@ public sealed class BackupSystem
                 catch (ZipException e)
                 {
                     // Only this exact library message is treated as a corrupted archive. Any other
-                    // ZipException falls through the catch and reaches the final
-                    // CreateNewBackupArchive call below.
+                    // ZipException is thrown on to the catch below, which leaves the archive as it
+                    // is and reports the sync as failed.
                     if (e?.Message == "Cannot find central directory")
                     {
                         _log.LogInformation("Appending to existing backup file failed. Creating new one");
@@ -181,6 +182,7 @@ public sealed class BackupSystem
 
                         return await CreateBackupFile(task, cancellationToken);
                     }
+                    throw;
                 }
             }
             catch (Exception e)
@@ -253,10 +255,11 @@ public sealed class BackupSystem
                         z.AddDirectory(di.FullName);
                     }
 
-                    // The result of the recursive call is discarded, so a Retry, Cancelled or
-                    // Error from a subfolder does not stop the siblings that follow. A hidden
-                    // folder is left out as an entry, but its contents are still walked.
-                    await GetFilesToZip(di.GetFileSystemInfos(), z, task, cancellationToken);
+                    // A Retry, Cancelled or Error from a subfolder ends this walk with that
+                    // result. A hidden folder is left out as an entry, but its contents are
+                    // still walked.
+                    var folderResult = await GetFilesToZip(di.GetFileSystemInfos(), z, task, cancellationToken);
+                    if (folderResult != TaskReturnType.Success) return folderResult;
                     continue;
                 }
 
@@ -391,9 +394,9 @@ public sealed class BackupSystem
                         zipOutputStream.CloseEntry();
                     }
 
-                    // The recursive result is ignored here as well, so a locked file in a
-                    // subfolder does not turn this call's result into Retry.
-                    await GetFilesToZipNewArchive(di.GetFileSystemInfos(), zipOutputStream, task, cancellationToken);
+                    // A locked file in a subfolder turns this call's result into Retry as well.
+                    var folderResult = await GetFilesToZipNewArchive(di.GetFileSystemInfos(), zipOutputStream, task, cancellationToken);
+                    if (folderResult != TaskReturnType.Success) return folderResult;
                     continue;
                 }
 
@@ -530,7 +533,8 @@ public sealed class BackupSystem
                         z.AddDirectory(di.FullName);
                     }
 
-                    await GetFilesToZip(di.GetFileSystemInfos(), z, task);
+                    var folderResult = await GetFilesToZip(di.GetFileSystemInfos(), z, task);
+                    if (folderResult != TaskReturnType.Success) return folderResult;
                     continue;
                 }
 
@@ -772,6 +776,7 @@ public sealed class BackupSystem
                             _localizer["Error: {Message}. Stacktrace: {StackTrace}"].ToString()
                                 .Replace("{Message}", e.Message).Replace("{StackTrace}", e.StackTrace),
                             ErrorTextType.Error, LogBehaviour.None), task.BackupPlan.Id);
+                    return TaskReturnType.Error;
                 }
             }
             else if (attr.HasFlag(FileAttributes.Directory) && !IsDirectoryEmpty(task.ChangedPath))
@@ -782,9 +787,8 @@ public sealed class BackupSystem
                 }
 
                 DirectoryInfo dirInfo = new(task.ChangedPath);
-                // The result of the walk is ignored, so a locked file inside the folder still
-                // produces Success instead of Retry.
-                await GetFilesToZip(dirInfo.GetFileSystemInfos(), zipFile, task);
+                // The walk's result is returned, so a locked file inside the folder gives Retry.
+                return await GetFilesToZip(dirInfo.GetFileSystemInfos(), zipFile, task);
             }
         }
         catch (Exception e)

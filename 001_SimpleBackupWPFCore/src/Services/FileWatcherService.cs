@@ -140,7 +140,7 @@ public class FileWatcherService
 
             return await ProcessWildcard(backupPlan, path);
         }
-        catch (FileNotFoundException e)
+        catch (Exception e) when (e is FileNotFoundException or DirectoryNotFoundException)
         {
             _logger.LogWarning(e, "File captured by FileSystemWatcher was not found! Skip processing of that file.");
         }
@@ -242,8 +242,9 @@ public class FileWatcherService
         var fileInfo = new FileInfo(changedPath);
 
         // With no filters or for a directory, everything passes. Otherwise a match of any wildcard
-        // from any filter group against the file name is enough.
-        if (backupPlan.Options.Filter.Count == 0 || fileInfo.Attributes.HasFlag(FileAttributes.Directory))
+        // from any filter group against the file name is enough. A deleted path has no attributes
+        // left, so it counts as a file.
+        if (backupPlan.Options.Filter.Count == 0 || Directory.Exists(changedPath))
             return Task.FromResult(true);
 
         return Task.FromResult(backupPlan.Options.Filter

@@ -56,8 +56,11 @@ public class BackupAddTask : BackupTask
                     queue.Enqueue(this);
                 }
             }
-            // The timestamp is set even when a retry was queued.
-            BackupPlan.SetTimeStamp();
+            // The timestamp marks a file that was added, not a retry or an error.
+            if (val == TaskReturnType.Success)
+            {
+                BackupPlan.SetTimeStamp();
+            }
         }
         catch (TaskCanceledException ex)
         {

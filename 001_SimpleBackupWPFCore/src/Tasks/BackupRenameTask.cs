@@ -55,8 +55,11 @@ public class BackupRenameTask : BackupTask
                     queue.Enqueue(this);
                 }
             }
-            // Stamped whatever the result, including a queued retry.
-            BackupPlan.SetTimeStamp();
+            // Stamped only when the entry was renamed, not for a retry or an error.
+            if (val == TaskReturnType.Success)
+            {
+                BackupPlan.SetTimeStamp();
+            }
         }
         catch (TaskCanceledException ex)
         {

@@ -43,10 +43,10 @@ public class BackupClassBasicValidator : AbstractValidator<BackupPlan>
 				})
 				.Custom(CheckIfSavingInWatchedFolder);
 
-		// Equality is checked with every slash stripped, so "C:\a\b" and "C:/a/b/" count as the
-		// same folder.
-		RuleFor(x => x.PathToBackup).Must((x, y) => x.PathToBackup.Replace("\\", "").Replace("/", "") != x.PathToSave.Replace("\\", "").Replace("/", "")).WithMessage(localizer["Please make sure that the backup path and save path are not the same."]);
-		RuleFor(x => x.PathToSave).Must((x, y) => x.PathToBackup.Replace("\\", "").Replace("/", "") != x.PathToSave.Replace("\\", "").Replace("/", "")).WithMessage(localizer["Please make sure that the backup path and save path are not the same."])
+		// Equality is checked with every slash made a backslash and trailing ones dropped, so
+		// "C:\a\b" and "C:/a/b/" count as the same folder, but "C:\ab\c" and "C:\a\bc" do not.
+		RuleFor(x => x.PathToBackup).Must((x, y) => x.PathToBackup.Replace("/", "\\").TrimEnd('\\') != x.PathToSave.Replace("/", "\\").TrimEnd('\\')).WithMessage(localizer["Please make sure that the backup path and save path are not the same."]);
+		RuleFor(x => x.PathToSave).Must((x, y) => x.PathToBackup.Replace("/", "\\").TrimEnd('\\') != x.PathToSave.Replace("/", "\\").TrimEnd('\\')).WithMessage(localizer["Please make sure that the backup path and save path are not the same."])
 		   .Must((x, y) => !BackupHelperFunctions.IsSubfolder(x.PathToBackup, x.PathToSave)).WithMessage(localizer["Please make sure that the save path is not a subfolder of the backup path."]);
 	}
 

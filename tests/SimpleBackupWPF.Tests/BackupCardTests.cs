@@ -2,6 +2,7 @@ using Bunit;
 using MudBlazor;
 using SimpleBackupWPF.Core.Models;
 using SimpleBackupWPF.Core.Services;
+using SimpleBackupWPF.Components;
 using SimpleBackupWPF.Pages.Backups;
 using Xunit;
 
@@ -53,6 +54,29 @@ public class BackupCardTests
         await TestHost.WaitFor(() => !loaded.IsActivated);
         Assert.Equal(BackupStatus.Idle, loaded.Status);
         Assert.Contains("Backup Photos stopped.", host.Get<ISnackbar>().ShownSnackbars.Select(x => x.Message));
+    }
+
+    [Fact]
+    public async Task Deactivate_WithQueuedTask_AsksThenCancelsLogsAndShowsActivate()
+    {
+        await using var host = new TestHost();
+        var plan = host.NewPlan("Photos");
+        plan.IsActivated = true;
+        host.WritePlans(plan);
+        var manager = await host.Start();
+        var loaded = manager.GetBackupPlan(plan.Id);
+        await TestHost.WaitFor(() => loaded.Status == BackupStatus.Working);
+        // A held file keeps its task waiting in the plan's queue.
+        using var held = new FileStream(Path.Combine(loaded.PathToBackup, "held.txt"), FileMode.Create, FileAccess.Write, FileShare.None);
+        await TestHost.WaitFor(() => host.Get<BackupTaskManager>().HasTasks);
+        var card = host.Render<BackupComponent>(p => p.Add(x => x.Backup, loaded));
+
+        card.ClickText("button", "Deactivate");
+        host.Dialogs.ClickText("button", "Yes");
+
+        card.WaitForAssertion(() => Assert.Contains(card.FindAll("button"), x => x.TextContent.Trim() == "Activate"));
+        Assert.False(loaded.IsActivated);
+        Assert.Contains(loaded.ErrorMsgs, x => x.GetTitle() == "Backup has been canceled!");
     }
 
     [Fact]
@@ -110,6 +134,6 @@ public class BackupCardTests
         await TestHost.WaitFor(() => manager.GetBackupPlan(plan.Id) == null);
         Assert.False(File.Exists(archive));
         Assert.False(File.Exists(older));
-        page.WaitForAssertion(() => Assert.Empty(page.FindComponents<SimpleBackupWPF.Components.BackupComponent>()));
+        page.WaitForAssertion(() => Assert.Empty(page.FindComponents<BackupComponent>()));
     }
 }

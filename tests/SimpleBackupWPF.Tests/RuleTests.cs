@@ -164,4 +164,17 @@ public class RuleTests
         Assert.Equal(FilterType.Custom, custom.FilterType);
         Assert.Equal(["*.old", "*.abc", "*.def", "*.ghi"], custom.Filters);
     }
+
+    [Fact]
+    public async Task FilterEditor_ShowsCustomFileTypesOfEachSuppliedPlan()
+    {
+        await using var host = new TestHost();
+        static BackupPlan Plan(string type) => new() { Options = { Filter = [new Filter { FilterType = FilterType.Custom, Filters = [type], IsActive = true }] } };
+        var editor = host.Render<FilterEditor>(p => p.Add(x => x.Backup, Plan("*.first")));
+
+        editor.Render(p => p.Add(x => x.Backup, Plan("*.second")));
+
+        Assert.Contains("*.second", editor.Markup);
+        Assert.DoesNotContain("*.first", editor.Markup);
+    }
 }

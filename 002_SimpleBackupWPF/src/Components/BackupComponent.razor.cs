@@ -49,9 +49,10 @@ public class BackupComponent : ComponentBase
     /// <summary>
     /// Stops the plan at once if no queue for this plan has pending tasks. If tasks are pending, it
     /// first asks the user. On Yes, it cancels every task in the plan's queue, writes a warning log
-    /// entry, and then stops the plan. This runs as a click handler, so it returns void.
+    /// entry, and then stops the plan. The click handler awaits the returned task, so the card
+    /// renders again once the stop is done and a failure reaches the renderer.
     /// </summary>
-    private async void DeactivateBackup()
+    private async Task DeactivateBackup()
     {
         // Only this plan's queues count, and only those that still hold tasks. An empty queue does
         // not trigger the prompt.
@@ -91,9 +92,9 @@ public class BackupComponent : ComponentBase
 
     /// <summary>
     /// The plan is only started if the integrity check for its id passes. On failure nothing is
-    /// started, and this method shows no message.
+    /// started, and this method shows no message. Awaited by the click handler, as the stop is.
     /// </summary>
-    private async void ActivateBackup()
+    private async Task ActivateBackup()
     {
         if (await ActivatorService.CheckBackupIntegrity(Backup.Id))
         {

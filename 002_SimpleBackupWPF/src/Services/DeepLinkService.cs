@@ -104,14 +104,14 @@ public class DeepLinkService : IDisposable
     private async Task WaitForMessageAsync()
     {
         // Each tick serves at most one client: a new pipe instance is created, awaited and
-        // disposed before the next. Cancelling the token ends the loop by throwing, but only while
-        // the timer wait is pending.
+        // disposed before the next. Cancelling the token ends the loop by throwing, while the
+        // timer or a client is awaited.
         while (await _periodicTimer.WaitForNextTickAsync(_cancellationTokenSource.Token))
         {
             await using var pipeServer = CreateServer();
 
-            // The wait takes no token, so cancelling cannot stop a loop blocked here for a client.
-            await pipeServer.WaitForConnectionAsync();
+            // Dispose cancels this wait too, so the pipe instance is released with the service.
+            await pipeServer.WaitForConnectionAsync(_cancellationTokenSource.Token);
 
             // ReadToEndAsync returns only after the client closes its end, so a sender must close
             // the pipe before its message counts.

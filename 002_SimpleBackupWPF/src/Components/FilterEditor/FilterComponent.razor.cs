@@ -32,7 +32,7 @@ public partial class FilterComponent : ComponentBase
         // Runs from a click handler after rendering, so the markup's foreach is not enumerating
         // the list at that moment.
         Filter.Filters.Remove(fileExtension);
-        OnFilterChanged.InvokeAsync(Filter);
-        return Task.CompletedTask;
+        // The parent's handler is handed back to the caller, so its failure is not lost.
+        return OnFilterChanged.InvokeAsync(Filter);
     }
 }

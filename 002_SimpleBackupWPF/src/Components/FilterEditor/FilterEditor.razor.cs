@@ -69,6 +69,8 @@ public class FilterEditor : ComponentBase
 
     private string _customFileType = string.Empty;
 
+    private BackupPlan? _seededBackup;
+
     protected override void OnInitialized()
     {
         // The presets use the same "*.ext" form that custom entries are normalized to, so every
@@ -80,8 +82,8 @@ public class FilterEditor : ComponentBase
         _videoFilter.Filters = ["*.mov", "*.mp4", "*.wmv", "*.avi", "*.avchd", "*.flv", "*.f4v", "*.swf", "*.mkv", "*.webm", "*.html5"];
 
         Filters = Backup.Options.Filter.ToList();
-        // This seeds the custom list from the plan once. From then on, additions are tracked here
-        // and folded back in OnParametersSet.
+        // This seeds the custom list from the plan; OnParametersSet seeds it again for a different
+        // plan. From then on, additions are tracked here and folded back in OnParametersSet.
         CustomFileTypes = Filters.Where(x => x.FilterType == FilterType.Custom).SelectMany(x => x.Filters).ToList();
     }
 
@@ -100,6 +102,12 @@ public class FilterEditor : ComponentBase
         _videoFilter.IsActive = Filters.Any(x => x.FilterType == FilterType.Video);
 
         _customFilter.Filters = Filters.Where(x => x.FilterType == FilterType.Custom).SelectMany(x => x.Filters).ToList();
+        // A plan other than the one the list was seeded from brings its own custom entries.
+        if (_seededBackup != Backup)
+        {
+            _seededBackup = Backup;
+            CustomFileTypes = _customFilter.Filters.ToList();
+        }
 
         _customFilter.Filters = CustomFileTypes.Distinct().ToList();
     }

@@ -85,6 +85,7 @@ public class FilterEditor : ComponentBase
         // This seeds the custom list from the plan; OnParametersSet seeds it again for a different
         // plan. From then on, additions are tracked here and folded back in OnParametersSet.
         CustomFileTypes = Filters.Where(x => x.FilterType == FilterType.Custom).SelectMany(x => x.Filters).ToList();
+        _seededBackup = Backup;
     }
 
     protected override void OnParametersSet()

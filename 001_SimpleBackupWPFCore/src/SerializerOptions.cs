@@ -10,7 +10,7 @@ internal static class SerializerOptions
     /// <summary>
     /// Shared instance, reused for every call, that writes indented JSON.
     /// </summary>
-    public static readonly JsonSerializerOptions IntendedOptions = new()
+    public static readonly JsonSerializerOptions IndentedOptions = new()
     {
         WriteIndented = true
     };

@@ -1,7 +1,7 @@
 namespace SimpleBackupWPF.Core.Models;
 
 /// <summary>
-/// What happens when a task is larger than 2 GB; Warning is 0, which the background loop checks.
+/// What happens when a task is larger than 2 GB; the background loop warns only for Warning.
 /// </summary>
 public enum LargeFileBehavior
 {

@@ -220,8 +220,8 @@ public class BackupBackgroundService : IAsyncDisposable
 
     private async Task CheckAndLogBigTaskSize(IBackupTask task)
     {
-        // Warns above 2 GiB (2,147,483,648 bytes) only when LargeFileBehavior is 0.
-        if (task.GetTaskSize() > 2147483648 && _settings.LargeFileBehavior == 0)
+        // Warns above 2 GiB (2,147,483,648 bytes) only when LargeFileBehavior is Warning.
+        if (task.GetTaskSize() > 2147483648 && _settings.LargeFileBehavior == LargeFileBehavior.Warning)
         {
             await task.BackupPlanLogManager.AddLogMessage(new ErrorTextClass(
                 _localizer["title.warning.taskSize"],

@@ -112,7 +112,7 @@ public class BackupPlanManager : ObservableObject
                 }
             }
 
-            string backupPath = Path.Combine(plan.PathToSave, $"{plan.Id.ToString()}-Backup.zip");
+            string backupPath = Path.Combine(plan.PathToSave, $"{plan.Id}-Backup.zip");
             if (File.Exists(backupPath))
             {
                 try
@@ -157,7 +157,7 @@ public class BackupPlanManager : ObservableObject
             {
                 await Task.Delay(250);
             }
-            await File.WriteAllTextAsync(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DorviTro", "Data", "backup.json"), JsonSerializer.Serialize(_backupPlans, SerializerOptions.IntendedOptions));
+            await File.WriteAllTextAsync(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DorviTro", "Data", "backup.json"), JsonSerializer.Serialize(_backupPlans, SerializerOptions.IndentedOptions));
         }
         catch (Exception e)
         {

@@ -165,7 +165,7 @@ public sealed class BackupSystem
                     // Only this exact library message is treated as a corrupted archive. Any other
                     // ZipException is thrown on to the catch below, which leaves the archive as it
                     // is and reports the sync as failed.
-                    if (e?.Message == "Cannot find central directory")
+                    if (e.Message == "Cannot find central directory")
                     {
                         _log.LogInformation("Appending to existing backup file failed. Creating new one");
 
@@ -408,9 +408,8 @@ public sealed class BackupSystem
 
                 nextEntry.DateTime = fi.LastWriteTime;
 
-                // Both of the directory branches give 0, and folders never reach this line, so the
-                // value is effectively the file length.
-                nextEntry.Size = fi is FileInfo fileInfo ? fileInfo.Length : fi is DirectoryInfo ? 0 : 0;
+                // Folders never reach this line, so the value is effectively the file length.
+                nextEntry.Size = fi is FileInfo fileInfo ? fileInfo.Length : 0;
                 await zipOutputStream.PutNextEntryAsync(nextEntry);
 
                 await using var fileStream = File.OpenRead(fi.FullName);

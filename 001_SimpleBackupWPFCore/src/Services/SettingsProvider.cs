@@ -76,7 +76,7 @@ public sealed class SettingsProvider : ObservableObject
         var path = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "DorviTro", "Data", "settings.json");
-        var json = JsonSerializer.Serialize(_settings, SerializerOptions.IntendedOptions);
+        var json = JsonSerializer.Serialize(_settings, SerializerOptions.IndentedOptions);
         // Waits up to about 12 checks of 150 ms for another writer to release the file, then gives
         // up silently without saving.
         var retry = 0;

@@ -42,7 +42,7 @@ namespace SimpleBackupWPF.Components
         {
             builder.OpenComponent<MudStack>(0);
             builder.AddComponentParameter(1, "Row", true);
-            builder.AddComponentParameter(2, "AlignItems", (AlignItems?)AlignItems.End);
+            builder.AddComponentParameter(2, "AlignItems", AlignItems.End);
             builder.AddComponentParameter(3, "Class", "mud-width-full py-3");
             builder.AddComponentParameter(4, "Spacing", 5);
             builder.AddAttribute(5, "ChildContent", (RenderFragment)(content =>
@@ -114,7 +114,7 @@ namespace SimpleBackupWPF.Components
                     row.OpenComponent<MudText>(15);
                     row.AddComponentParameter(16, "Typo", Typo.h3);
                     row.AddComponentParameter(17, "Class", "mb-1");
-                    row.AddAttribute(18, "ChildContent", (RenderFragment)(text => text.AddContent(19, (string)Localizer["txt.Tasks"])));
+                    row.AddAttribute(18, "ChildContent", (RenderFragment)(text => text.AddContent(19, Localizer["txt.Tasks"])));
                     row.CloseComponent();
                 }));
                 stack.CloseComponent();
@@ -138,7 +138,7 @@ namespace SimpleBackupWPF.Components
                 builder.OpenComponent<MudText>(5);
                 builder.AddComponentParameter(6, "Align", Align.Center);
                 builder.AddComponentParameter(7, "Typo", Typo.h4);
-                builder.AddAttribute(8, "ChildContent", (RenderFragment)(text => text.AddContent(9, (string)Localizer["lbl.WaitingForTasks"])));
+                builder.AddAttribute(8, "ChildContent", (RenderFragment)(text => text.AddContent(9, Localizer["lbl.WaitingForTasks"])));
                 builder.CloseComponent();
                 return;
             }
@@ -155,13 +155,13 @@ namespace SimpleBackupWPF.Components
                 text.AddContent(14, "% | ");
                 text.AddContent(15, BackupHelperFunctions.BytesToString(processSize));
                 text.AddContent(16, " ");
-                text.AddContent(17, (string)Localizer["lbl.ProcessingSize"]);
+                text.AddContent(17, Localizer["lbl.ProcessingSize"]);
             }));
             builder.CloseComponent();
 
             builder.OpenComponent<MudStack>(18);
             builder.AddComponentParameter(19, "Row", true);
-            builder.AddComponentParameter(20, "AlignItems", (AlignItems?)AlignItems.Center);
+            builder.AddComponentParameter(20, "AlignItems", AlignItems.Center);
             builder.AddAttribute(21, "ChildContent", (RenderFragment)(row =>
             {
                 row.OpenComponent<MudProgressLinear>(22);

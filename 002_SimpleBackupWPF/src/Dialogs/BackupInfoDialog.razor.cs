@@ -83,10 +83,10 @@ public class BackupInfoDialog : ComponentBase
     /// Delete depends on Overwrite, so turning Overwrite off also clears Delete. This keeps Delete
     /// from staying on while its checkbox is disabled.
     /// </summary>
-    private void OverwriteChanged(bool obj)
+    private void OverwriteChanged(bool overwrite)
     {
-        if (!obj) _editedBackup.Options.DeleteFiles = false;
-        _editedBackup.Options.Overwrite = obj; 
+        if (!overwrite) _editedBackup.Options.DeleteFiles = false;
+        _editedBackup.Options.Overwrite = overwrite; 
     }
 
     private void Cancel()
@@ -221,7 +221,7 @@ public class BackupInfoDialog : ComponentBase
         RenderCheckBox(builder, 16, Localizer["Overwrite files in backup"], _editedBackup.Options.Overwrite,
             OverwriteChanged, false);
 
-        // A warning is shown only while Overwrite is on, and another follows Delete at line 203.
+        // A warning is shown only while Overwrite is on, and another follows Delete below.
         if (_editedBackup.Options.Overwrite)
         {
             RenderDataLossWarning(builder, 17);
@@ -275,8 +275,8 @@ public class BackupInfoDialog : ComponentBase
     {
         builder.OpenRegion(sequence);
         builder.OpenComponent<MudItem>(0);
-        // On a 12-column grid, the path field takes 8 columns and the button at line 253 takes the
-        // remaining 4.
+        // On a 12-column grid, the path field takes 8 columns and the folder button beside it takes
+        // the remaining 4.
         builder.AddComponentParameter(1, "xs", 8);
         builder.AddAttribute(2, "ChildContent",
             (RenderFragment)(item => RenderTextField(item, 0, null, field, label, value, valueChanged)));
@@ -335,8 +335,7 @@ public class BackupInfoDialog : ComponentBase
 
     private void RenderActions(RenderTreeBuilder builder)
     {
-        // While the plan is running, a hint is shown and Save is disabled at line 314. Cancel
-        // stays enabled.
+        // While the plan is running, a hint is shown and Save is disabled. Cancel stays enabled.
         if (Backup.IsActivated)
         {
             string stopHint = Localizer["Stop the backup before saving"];

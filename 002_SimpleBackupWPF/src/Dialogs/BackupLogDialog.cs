@@ -38,11 +38,11 @@ public class BackupLogDialog : ComponentBase
 		MudDialog.Close(DialogResult.Cancel());
 	}
 
-	private Color GetMessageColor(ErrorTextType getErrorTextType)
+	private Color GetMessageColor(ErrorTextType errorTextType)
 	{
 		// Unknown or future message types fall back to the neutral colour rather than throwing, so
 		// the chip still renders.
-		switch (getErrorTextType)
+		switch (errorTextType)
 		{
 			case ErrorTextType.Error:
 				return Color.Error;
@@ -90,7 +90,7 @@ public class BackupLogDialog : ComponentBase
 	{
 		builder.OpenComponent<MudStack>(0);
 		builder.AddAttribute(1, "Class", "mt-3");
-		builder.AddAttribute(2, "Justify", (Justify?)Justify.Center);
+		builder.AddAttribute(2, "Justify", Justify.Center);
 		builder.AddAttribute(3, "ChildContent", (RenderFragment)(stack =>
 		{
 			// Backup must be set before rendering. An empty message list shows a hint card instead
@@ -127,15 +127,15 @@ public class BackupLogDialog : ComponentBase
 		builder.AddAttribute(8, "HeaderContent", (RenderFragment)(header =>
 		{
 			header.OpenComponent<MudTh>(0);
-			header.AddAttribute(1, "ChildContent", (RenderFragment)(cell => cell.AddContent(0, (string)Localizer["Message Type"])));
+			header.AddAttribute(1, "ChildContent", (RenderFragment)(cell => cell.AddContent(0, Localizer["Message Type"])));
 			header.CloseComponent();
 
 			header.OpenComponent<MudTh>(2);
-			header.AddAttribute(3, "ChildContent", (RenderFragment)(cell => cell.AddContent(0, (string)Localizer["Error Message"])));
+			header.AddAttribute(3, "ChildContent", (RenderFragment)(cell => cell.AddContent(0, Localizer["Error Message"])));
 			header.CloseComponent();
 
 			header.OpenComponent<MudTh>(4);
-			header.AddAttribute(5, "ChildContent", (RenderFragment)(cell => cell.AddContent(0, (string)Localizer["Details"])));
+			header.AddAttribute(5, "ChildContent", (RenderFragment)(cell => cell.AddContent(0, Localizer["Details"])));
 			header.CloseComponent();
 		}));
 		// Sequence numbers restart inside each fragment, since every lambda gets its own builder
@@ -143,18 +143,18 @@ public class BackupLogDialog : ComponentBase
 		builder.AddAttribute(9, "RowTemplate", (RenderFragment<ErrorTextClass>)(context => row =>
 		{
 			row.OpenComponent<MudTd>(0);
-			row.AddAttribute(1, "DataLabel", (string)Localizer["Message Type"]);
+			row.AddAttribute(1, "DataLabel", Localizer["Message Type"]);
 			row.AddAttribute(2, "ChildContent", (RenderFragment)(cell =>
 			{
 				cell.OpenComponent<MudChip<ErrorTextType>>(0);
-				cell.AddAttribute(1, "Color", (Color?)GetMessageColor(context.GetErrorTextType()));
+				cell.AddAttribute(1, "Color", GetMessageColor(context.GetErrorTextType()));
 				cell.AddAttribute(2, "ChildContent", (RenderFragment)(chip => chip.AddContent(0, context.GetErrorTextType())));
 				cell.CloseComponent();
 			}));
 			row.CloseComponent();
 
 			row.OpenComponent<MudTd>(3);
-			row.AddAttribute(4, "DataLabel", (string)Localizer["Error Message"]);
+			row.AddAttribute(4, "DataLabel", Localizer["Error Message"]);
 			// The ellipsis only appears because nowrap and hidden overflow are set together;
 			// dropping either lets long titles wrap or spill.
 			row.AddAttribute(5, "Style", "text-overflow: ellipsis; overflow: hidden; white-space: nowrap;");
@@ -162,7 +162,7 @@ public class BackupLogDialog : ComponentBase
 			row.CloseComponent();
 
 			row.OpenComponent<MudTd>(7);
-			row.AddAttribute(8, "DataLabel", (string)Localizer["Details"]);
+			row.AddAttribute(8, "DataLabel", Localizer["Details"]);
 			row.AddAttribute(9, "ChildContent", (RenderFragment)(cell =>
 			{
 				cell.OpenComponent<MudButton>(0);
@@ -170,7 +170,7 @@ public class BackupLogDialog : ComponentBase
 				cell.AddAttribute(2, "Color", Color.Info);
 				// The row item is captured per row, so each Details button opens its own entry.
 				cell.AddAttribute(3, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => ShowLogDetail(context)));
-				cell.AddAttribute(4, "ChildContent", (RenderFragment)(button => button.AddContent(0, (string)Localizer["Details"])));
+				cell.AddAttribute(4, "ChildContent", (RenderFragment)(button => button.AddContent(0, Localizer["Details"])));
 				cell.CloseComponent();
 			}));
 			row.CloseComponent();
@@ -188,7 +188,7 @@ public class BackupLogDialog : ComponentBase
 			card.OpenComponent<MudText>(0);
 			card.AddAttribute(1, "Align", Align.Center);
 			card.AddAttribute(2, "Typo", Typo.h4);
-			card.AddAttribute(3, "ChildContent", (RenderFragment)(text => text.AddContent(0, (string)Localizer["lbl.logDialog.noLogMessages"])));
+			card.AddAttribute(3, "ChildContent", (RenderFragment)(text => text.AddContent(0, Localizer["lbl.logDialog.noLogMessages"])));
 			card.CloseComponent();
 		}));
 		builder.CloseComponent();
@@ -201,7 +201,7 @@ public class BackupLogDialog : ComponentBase
 		builder.AddAttribute(2, "Color", Color.Secondary);
 		// Close always yields a cancel result.
 		builder.AddAttribute(3, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, Close));
-		builder.AddAttribute(4, "ChildContent", (RenderFragment)(button => button.AddContent(0, (string)Localizer["btn.Close"])));
+		builder.AddAttribute(4, "ChildContent", (RenderFragment)(button => button.AddContent(0, Localizer["btn.Close"])));
 		builder.CloseComponent();
 	}
 }

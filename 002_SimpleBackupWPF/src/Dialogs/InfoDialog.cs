@@ -58,7 +58,7 @@ public sealed class InfoDialog : ComponentBase
 			outer.AddAttribute(5, "Variant", Variant.Text);
 			// Closing here passes no explicit result, unlike a cancel.
 			outer.AddAttribute(6, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => MudDialog.Close()));
-			outer.AddAttribute(7, "ChildContent", (RenderFragment)(button => button.AddContent(0, (string)Localizer["btn.Close"])));
+			outer.AddAttribute(7, "ChildContent", (RenderFragment)(button => button.AddContent(0, Localizer["btn.Close"])));
 			outer.CloseComponent();
 		}));
 		builder.CloseComponent();
@@ -83,8 +83,8 @@ public sealed class InfoDialog : ComponentBase
 
 		builder.OpenComponent<MudStack>(5);
 		builder.AddAttribute(6, "Row", true);
-		builder.AddAttribute(7, "Justify", (Justify?)Justify.SpaceBetween);
-		builder.AddAttribute(8, "AlignItems", (AlignItems?)AlignItems.Center);
+		builder.AddAttribute(7, "Justify", Justify.SpaceBetween);
+		builder.AddAttribute(8, "AlignItems", AlignItems.Center);
 		builder.AddAttribute(9, "ChildContent", (RenderFragment)(links =>
 		{
 			AddLink(links, 0, "https://linktarget.example/linktarget?product=10105&target=privacypolicy", "Settings.Info.PrivacyPolicy");
@@ -104,7 +104,7 @@ public sealed class InfoDialog : ComponentBase
 		builder.OpenComponent<MudText>(0);
 		builder.AddAttribute(1, "ChildContent", (RenderFragment)(text =>
 		{
-			text.AddContent(0, (string)Localizer[labelKey]);
+			text.AddContent(0, Localizer[labelKey]);
 			text.AddContent(1, " ");
 			// The name is written as raw markup, not encoded text, so it must already be valid
 			// HTML content.
@@ -124,7 +124,7 @@ public sealed class InfoDialog : ComponentBase
 		// Links open in a new target instead of navigating the hosted view away from the app.
 		builder.AddAttribute(2, "Target", "_blank");
 		builder.AddAttribute(3, "Href", href);
-		builder.AddAttribute(4, "ChildContent", (RenderFragment)(link => link.AddContent(0, (string)Localizer[textKey])));
+		builder.AddAttribute(4, "ChildContent", (RenderFragment)(link => link.AddContent(0, Localizer[textKey])));
 		builder.CloseComponent();
 		builder.CloseRegion();
 	}

@@ -113,10 +113,10 @@ public class FilterEditor : ComponentBase
         _customFilter.Filters = CustomFileTypes.Distinct().ToList();
     }
 
-    private void CustomFileTypeKeyDown(KeyboardEventArgs obj)
+    private void CustomFileTypeKeyDown(KeyboardEventArgs args)
     {
         // Code names the physical key, so main Enter and keypad Enter are checked separately.
-        if (obj.Code == "Enter" || obj.Code == "NumpadEnter")
+        if (args.Code == "Enter" || args.Code == "NumpadEnter")
             AddCustomFileTypes(_customFileType);
     }
 
@@ -167,26 +167,26 @@ public class FilterEditor : ComponentBase
         FilterChanged(_customFilter);
     }
 
-    private void FilterChanged(Filter obj)
+    private void FilterChanged(Filter filter)
     {
         // Activating a category first removes any entry of the same FilterType, so Filters holds
         // at most one Filter per type. Because of the remove and re-add, a reactivated category
         // moves to the end and its chip is shown last.
-        if (obj.IsActive is true)
+        if (filter.IsActive is true)
         {
-            if (Filters.Any(x => x.FilterType == obj.FilterType))
+            if (Filters.Any(x => x.FilterType == filter.FilterType))
             {
-                Filters.RemoveAll(x => x.FilterType == obj.FilterType);
+                Filters.RemoveAll(x => x.FilterType == filter.FilterType);
             }
-            Filters.Add(obj);
-            CustomFileTypes = obj.FilterType == FilterType.Custom ? obj.Filters.ToList() : CustomFileTypes;
+            Filters.Add(filter);
+            CustomFileTypes = filter.FilterType == FilterType.Custom ? filter.Filters.ToList() : CustomFileTypes;
         }
         else
         {
-            CustomFileTypes = obj.FilterType == FilterType.Custom ? obj.Filters : CustomFileTypes;
+            CustomFileTypes = filter.FilterType == FilterType.Custom ? filter.Filters : CustomFileTypes;
             // ToList copies the matches first, because removing from Filters while enumerating a
             // query over Filters throws InvalidOperationException.
-            Filters.Where(x => x.FilterType == obj.FilterType).ToList().ForEach(x =>
+            Filters.Where(x => x.FilterType == filter.FilterType).ToList().ForEach(x =>
             {
                 Filters.Remove(x);
             });
@@ -208,9 +208,9 @@ public class FilterEditor : ComponentBase
         {
             try
             {
-                var tmpFileCount = Directory.GetFiles(Backup.PathToBackup, filter, SearchOption.AllDirectories);
-                if (tmpFileCount.Length > 0)
-                    fileCount += tmpFileCount.Length;
+                var matchingFiles = Directory.GetFiles(Backup.PathToBackup, filter, SearchOption.AllDirectories);
+                if (matchingFiles.Length > 0)
+                    fileCount += matchingFiles.Length;
             }
             catch (Exception ex)
             {
@@ -259,7 +259,7 @@ public class FilterEditor : ComponentBase
         builder.OpenComponent<MudStack>(20);
         builder.AddComponentParameter(21, "Row", true);
         builder.AddComponentParameter(22, "Style", "flex-wrap: wrap;");
-        builder.AddComponentParameter(23, "Justify", (Justify?)Justify.Center);
+        builder.AddComponentParameter(23, "Justify", Justify.Center);
         builder.AddComponentParameter(24, "Spacing", 8);
         builder.AddAttribute(25, "ChildContent", (RenderFragment)BuildFilterCategories);
         builder.CloseComponent();
@@ -275,8 +275,8 @@ public class FilterEditor : ComponentBase
             builder.OpenComponent<MudStack>(57);
             builder.AddComponentParameter(58, "Class", "ml-4");
             builder.AddComponentParameter(59, "Row", true);
-            builder.AddComponentParameter(60, "AlignItems", (AlignItems?)AlignItems.Stretch);
-            builder.AddComponentParameter(61, "Justify", (Justify?)Justify.Center);
+            builder.AddComponentParameter(60, "AlignItems", AlignItems.Stretch);
+            builder.AddComponentParameter(61, "Justify", Justify.Center);
             builder.AddAttribute(62, "ChildContent", (RenderFragment)BuildCustomFileTypeInput);
             builder.CloseComponent();
         }
@@ -291,7 +291,7 @@ public class FilterEditor : ComponentBase
 
             builder.OpenComponent<MudStack>(89);
             builder.AddComponentParameter(90, "Row", true);
-            builder.AddComponentParameter(91, "AlignItems", (AlignItems?)AlignItems.Center);
+            builder.AddComponentParameter(91, "AlignItems", AlignItems.Center);
             builder.AddComponentParameter(92, "Class", "ml-3");
             builder.AddAttribute(93, "ChildContent", (RenderFragment)BuildSelectedFilterChips);
             builder.CloseComponent();
@@ -346,7 +346,7 @@ public class FilterEditor : ComponentBase
             item.AddAttribute(67, "ChildContent", (RenderFragment)(form =>
             {
                 form.OpenComponent<MudTextField<string>>(68);
-                form.AddComponentParameter(69, "Validation", (object)CustomFilterValidator.Validation);
+                form.AddComponentParameter(69, "Validation", CustomFilterValidator.Validation);
                 form.AddComponentParameter(70, "Placeholder", Localizer["placeholder.Filter.FileTypes"].Value);
                 form.AddComponentParameter(71, "OnKeyDown", EventCallback.Factory.Create<KeyboardEventArgs>(this, CustomFileTypeKeyDown));
                 form.AddComponentParameter(72, "Variant", Variant.Outlined);
@@ -388,7 +388,7 @@ public class FilterEditor : ComponentBase
                 filter.IsActive = false;
                 FilterChanged(filter);
             }));
-            builder.AddComponentParameter(98, "Variant", (Variant?)Variant.Outlined);
+            builder.AddComponentParameter(98, "Variant", Variant.Outlined);
             builder.AddAttribute(99, "ChildContent", (RenderFragment)(chip =>
             {
                 chip.OpenComponent<MudText>(100);

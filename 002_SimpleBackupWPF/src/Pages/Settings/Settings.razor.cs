@@ -55,40 +55,40 @@ public partial class Settings
         await DialogService.ShowAsync<InfoDialog>();
     }
 
-    private void AutostartChanged(bool? obj)
+    private void AutostartChanged(bool? enabled)
     {
         // A null value changes neither the autostart service nor the setting.
-        if (obj == null)
+        if (enabled == null)
             return;
-        AutoStartService.IsEnabled = (bool)obj;
-        BackupLiteSettings.Value.AutoStart = (bool)obj;
+        AutoStartService.IsEnabled = (bool)enabled;
+        BackupLiteSettings.Value.AutoStart = (bool)enabled;
     }
 
-    private void CompressLevelChanged(int i)
+    private void CompressLevelChanged(int level)
     {
-        BackupLiteSettings.Value.CompressLevel = i;
+        BackupLiteSettings.Value.CompressLevel = level;
     }
 
-    private void SkinChanged(string obj)
+    private void SkinChanged(string skin)
     {
-        BackupLiteSettings.Value.CurrentSkin = obj;
+        BackupLiteSettings.Value.CurrentSkin = skin;
         // Forced reload so the newly chosen skin is applied, again replacing the history entry.
         NavigationManager.NavigateTo("/settings", true, true);
     }
 
-    private void MinimizeToTrayChanged(bool? obj)
+    private void MinimizeToTrayChanged(bool? minimizeToTray)
     {
         // A null value is treated as off.
-        BackupLiteSettings.Value.MinimizeToTray = obj ?? false;
+        BackupLiteSettings.Value.MinimizeToTray = minimizeToTray ?? false;
     }
 
     /// <summary>
     /// async void because the select's ValueChanged takes this handler directly; an exception
     /// thrown here is not returned to the caller as a faulted task.
     /// </summary>
-    private async void ChangeLanguage(string s)
+    private async void ChangeLanguage(string culture)
     {
-        SettingsProvider.CurrentCultureString = s;
+        SettingsProvider.CurrentCultureString = culture;
 
         // Culture is set on the WPF dispatcher thread and then again on the current thread,
         // because CurrentCulture and CurrentUICulture only apply to the thread that sets them.
@@ -103,7 +103,7 @@ public partial class Settings
         System.Globalization.CultureInfo.CurrentCulture = System.Globalization.CultureInfo.GetCultureInfo(SettingsProvider.CurrentCultureString);
         System.Globalization.CultureInfo.DefaultThreadCurrentCulture = System.Globalization.CultureInfo.GetCultureInfo(SettingsProvider.CurrentCultureString);
         System.Globalization.CultureInfo.DefaultThreadCurrentUICulture = System.Globalization.CultureInfo.GetCultureInfo(SettingsProvider.CurrentCultureString);
-        MainWindow.SetCulture(s);
+        MainWindow.SetCulture(culture);
         // forceLoad reloads the page so every localized string is looked up again under the new
         // culture; the third argument replaces the history entry instead of adding one.
         NavigationManager.NavigateTo("/settings", true, true);

@@ -41,9 +41,9 @@ namespace SimpleBackupWPF.Pages.Setup
 
         
 
-        private void BackupChanged(List<Filter> obj)
+        private void BackupChanged(List<Filter> filters)
         {
-            _model.Options.Filter = obj;
+            _model.Options.Filter = filters;
             _isModified = true;
         }
 
@@ -116,13 +116,13 @@ namespace SimpleBackupWPF.Pages.Setup
             BackupPlanManager.AddBackupPlan(plan);
         }
 
-        private void OverwriteFilesChanged(bool? obj)
+        private void OverwriteFilesChanged(bool? overwrite)
         {
-            if (obj == null) return;
+            if (overwrite == null) return;
             // Delete is only allowed together with Overwrite, so turning Overwrite off also clears
             // DeleteFiles. A null value leaves both untouched.
-            if (obj is false) _model.Options.DeleteFiles = false;
-            _model.Options.Overwrite = obj.Value;
+            if (overwrite is false) _model.Options.DeleteFiles = false;
+            _model.Options.Overwrite = overwrite.Value;
         }
 
         private void GoBack()
@@ -151,8 +151,8 @@ namespace SimpleBackupWPF.Pages.Setup
 
             // Navigation is cancelled before the dialog opens because the prompt is awaited. Once
             // the user confirms, the target is re-issued below.
-            bool? result = await DialogService!.ShowMessageBox(@Localizer["Warning"],
-                @Localizer["warn.PromptLeavePage"], yesText: @Localizer["Yes"], noText: @Localizer["No"],
+            bool? result = await DialogService.ShowMessageBox(Localizer["Warning"],
+                Localizer["warn.PromptLeavePage"], yesText: Localizer["Yes"], noText: Localizer["No"],
 
                 options: new DialogOptions { CloseOnEscapeKey = false, BackdropClick = false, CloseButton = false });
 
@@ -171,7 +171,7 @@ namespace SimpleBackupWPF.Pages.Setup
             VistaFolderBrowserDialog dialog = new()
             {
                 ShowNewFolderButton = true,
-                Description = @Localizer["Select a folder"],
+                Description = Localizer["Select a folder"],
                 UseDescriptionForTitle = true
             };
             

@@ -41,12 +41,7 @@ public class BackupCardTests
     public async Task Deactivate_WithNoQueuedTasks_StopsAtOnceWithStopMessage()
     {
         await using var host = new TestHost();
-        var plan = host.NewPlan("Photos");
-        plan.IsActivated = true;
-        host.WritePlans(plan);
-        var manager = await host.Start();
-        var loaded = manager.GetBackupPlan(plan.Id);
-        await TestHost.WaitFor(() => loaded.Status == BackupStatus.Working);
+        var loaded = await host.StartAndSync(host.NewPlan("Photos"));
         var page = host.Render<Backups>();
 
         page.ClickText("button", "Deactivate");
@@ -60,12 +55,7 @@ public class BackupCardTests
     public async Task Deactivate_WithQueuedTask_AsksThenCancelsLogsAndShowsActivate()
     {
         await using var host = new TestHost();
-        var plan = host.NewPlan("Photos");
-        plan.IsActivated = true;
-        host.WritePlans(plan);
-        var manager = await host.Start();
-        var loaded = manager.GetBackupPlan(plan.Id);
-        await TestHost.WaitFor(() => loaded.Status == BackupStatus.Working);
+        var loaded = await host.StartAndSync(host.NewPlan("Photos"));
         // A held file keeps its task waiting in the plan's queue.
         using var held = new FileStream(Path.Combine(loaded.PathToBackup, "held.txt"), FileMode.Create, FileAccess.Write, FileShare.None);
         await TestHost.WaitFor(() => host.Get<BackupTaskManager>().HasTasks);

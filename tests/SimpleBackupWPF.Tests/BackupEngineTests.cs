@@ -13,15 +13,6 @@ namespace SimpleBackupWPF.Tests;
 [Collection(nameof(DataFolderCollection))]
 public class BackupEngineTests
 {
-    private static async Task<BackupPlan> StartAndSync(TestHost host, BackupPlan plan)
-    {
-        var manager = await host.Start();
-        manager.AddBackupPlan(plan);
-        await host.Get<BackupPlanActivatorService>().StartBackupPlan(plan);
-        await TestHost.WaitFor(() => plan.Status == BackupStatus.Working);
-        return plan;
-    }
-
     [Fact]
     public async Task LiveChanges_AreAppliedToArchiveByBackgroundLoop()
     {
@@ -29,7 +20,7 @@ public class BackupEngineTests
         var plan = host.NewPlan(options: new BackupPlanOptions { Overwrite = true, DeleteFiles = true });
         File.WriteAllText(Path.Combine(plan.PathToBackup, "old.txt"), "a");
         File.WriteAllText(Path.Combine(plan.PathToBackup, "gone.txt"), "b");
-        await StartAndSync(host, plan);
+        await host.StartAndSync(plan);
         var archive = TestHost.ArchivePath(plan);
 
         File.WriteAllText(Path.Combine(plan.PathToBackup, "new.txt"), "c");
@@ -49,7 +40,7 @@ public class BackupEngineTests
     public async Task LiveChanges_HeldFileWaitsForLaterPassWithoutFailedAttempts()
     {
         await using var host = new TestHost();
-        var plan = await StartAndSync(host, host.NewPlan(options: new BackupPlanOptions { Overwrite = true }));
+        var plan = await host.StartAndSync(host.NewPlan(options: new BackupPlanOptions { Overwrite = true }));
         using (var held = new FileStream(Path.Combine(plan.PathToBackup, "held.txt"), FileMode.Create, FileAccess.Write, FileShare.None))
         {
             held.Write("held"u8);
@@ -66,7 +57,7 @@ public class BackupEngineTests
     public async Task LiveChanges_FolderWithHeldFile_IsRetriedUntilReleased()
     {
         await using var host = new TestHost();
-        var plan = await StartAndSync(host, host.NewPlan());
+        var plan = await host.StartAndSync(host.NewPlan());
         var incoming = host.NewFolder("incoming");
         using (new FileStream(Path.Combine(incoming, "held.txt"), FileMode.Create, FileAccess.Write, FileShare.None))
         {
@@ -87,7 +78,7 @@ public class BackupEngineTests
         var activator = host.Get<BackupPlanActivatorService>();
         if (archiveFromToday)
         {
-            await StartAndSync(host, plan);
+            await host.StartAndSync(plan);
             await activator.StopBackupPlan(plan);
         }
         else
@@ -157,7 +148,7 @@ public class BackupEngineTests
         var plan = host.NewPlan();
         File.WriteAllText(Path.Combine(plan.PathToBackup, "a.txt"), "a");
         var activator = host.Get<BackupPlanActivatorService>();
-        await StartAndSync(host, plan);
+        await host.StartAndSync(plan);
         await activator.StopBackupPlan(plan);
         var archive = TestHost.ArchivePath(plan);
         var damaged = File.ReadAllBytes(archive);
@@ -220,7 +211,7 @@ public class BackupEngineTests
         plan.EncryptedPassword = BackupEncryptionManager.HashPassword("password1");
         File.WriteAllText(Path.Combine(plan.PathToBackup, "secret.txt"), "secret");
 
-        await StartAndSync(host, plan);
+        await host.StartAndSync(plan);
 
         using (var zip = new ZipFile(TestHost.ArchivePath(plan)) { Password = "password1" })
         {

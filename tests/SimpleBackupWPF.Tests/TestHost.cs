@@ -86,6 +86,18 @@ public sealed class TestHost : IAsyncDisposable
         return manager;
     }
 
+    /// <summary>
+    /// Starts, adds the plan, activates it and waits for its first full archive.
+    /// </summary>
+    public async Task<BackupPlan> StartAndSync(BackupPlan plan)
+    {
+        var manager = await Start();
+        manager.AddBackupPlan(plan);
+        await Get<BackupPlanActivatorService>().StartBackupPlan(plan);
+        await WaitFor(() => plan.Status == BackupStatus.Working);
+        return plan;
+    }
+
     public string NewFolder(string name) => Directory.CreateDirectory(Path.Combine(Root, name)).FullName;
 
     public BackupPlan NewPlan(string name = "Plan", BackupPlanOptions? options = null) => new()
